@@ -1,0 +1,583 @@
+using System;
+using System.CodeDom.Compiler;
+using System.Collections.Generic;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.Text.Encodings.Web;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using System.Text.Json.Serialization.Metadata;
+#nullable disable
+namespace Fenvator.Launcher
+{
+  [GeneratedCode("System.Text.Json.SourceGeneration", "10.0.15.3008")]
+  [JsonSerializable(typeof (LauncherPreferences))]
+  [JsonSerializable(typeof (LauncherSavedSession))]
+  internal class PreferencesJsonContext : JsonSerializerContext, IJsonTypeInfoResolver
+  {
+    private JsonTypeInfo<bool> _Boolean;
+    private JsonTypeInfo<HashSet<string>> _HashSetString;
+    private JsonTypeInfo<LauncherPreferences> _LauncherPreferences;
+    private JsonTypeInfo<LauncherSavedSession> _LauncherSavedSession;
+    private JsonTypeInfo<long> _Int64;
+    private JsonTypeInfo<string> _String;
+    private const BindingFlags InstanceMemberBindingFlags = BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public;
+
+    private static JsonSerializerOptions s_defaultOptions { get; } = new JsonSerializerOptions();
+
+    public static PreferencesJsonContext Default { get; } = new PreferencesJsonContext(new JsonSerializerOptions((JsonSerializerOptions) PreferencesJsonContext.s_defaultOptions));
+
+    protected override JsonSerializerOptions GeneratedSerializerOptions { get; } = PreferencesJsonContext.s_defaultOptions;
+
+    public PreferencesJsonContext()
+      : base((JsonSerializerOptions) null)
+    {
+    }
+
+    public PreferencesJsonContext(JsonSerializerOptions options)
+      : base(options)
+    {
+    }
+
+    public JsonTypeInfo<bool> Boolean
+    {
+      get => this._Boolean ?? (this._Boolean = (JsonTypeInfo<bool>) this.Options.GetTypeInfo(typeof (bool)));
+    }
+
+    private JsonTypeInfo<bool> Create_Boolean(JsonSerializerOptions options)
+    {
+      JsonTypeInfo<bool> jsonTypeInfo;
+      if (!PreferencesJsonContext.TryGetTypeInfoForRuntimeCustomConverter<bool>(options, out jsonTypeInfo))
+      {
+        jsonTypeInfo = JsonMetadataServices.CreateValueInfo<bool>(options, JsonMetadataServices.BooleanConverter);
+      }
+      jsonTypeInfo.OriginatingResolver = (IJsonTypeInfoResolver) this;
+      return jsonTypeInfo;
+    }
+
+    public JsonTypeInfo<HashSet<string>> HashSetString
+    {
+      get
+      {
+        return this._HashSetString ?? (this._HashSetString = (JsonTypeInfo<HashSet<string>>) this.Options.GetTypeInfo(typeof (HashSet<string>)));
+      }
+    }
+
+    private JsonTypeInfo<HashSet<string>> Create_HashSetString(JsonSerializerOptions options)
+    {
+      JsonTypeInfo<HashSet<string>> jsonTypeInfo;
+      if (!PreferencesJsonContext.TryGetTypeInfoForRuntimeCustomConverter<HashSet<string>>(options, out jsonTypeInfo))
+      {
+        jsonTypeInfo = JsonMetadataServices.CreateISetInfo<HashSet<string>, string>(options, new JsonCollectionInfoValues<HashSet<string>>()
+        {
+          ObjectCreator = (Func<HashSet<string>>) (() => new HashSet<string>()),
+          SerializeHandler = new Action<Utf8JsonWriter, HashSet<string>>(this.HashSetStringSerializeHandler)
+        });
+        jsonTypeInfo.NumberHandling = new JsonNumberHandling?();
+      }
+      jsonTypeInfo.OriginatingResolver = (IJsonTypeInfoResolver) this;
+      return jsonTypeInfo;
+    }
+
+    private void HashSetStringSerializeHandler(Utf8JsonWriter writer, HashSet<string> value)
+    {
+      if (value == null)
+      {
+        writer.WriteNullValue();
+      }
+      else
+      {
+        writer.WriteStartArray();
+        foreach (string str in value)
+          writer.WriteStringValue(str);
+        writer.WriteEndArray();
+      }
+    }
+
+    public JsonTypeInfo<LauncherPreferences> LauncherPreferences
+    {
+      get
+      {
+        return this._LauncherPreferences ?? (this._LauncherPreferences = (JsonTypeInfo<LauncherPreferences>) this.Options.GetTypeInfo(typeof (LauncherPreferences)));
+      }
+    }
+
+    private JsonTypeInfo<LauncherPreferences> Create_LauncherPreferences(
+      JsonSerializerOptions options)
+    {
+      JsonTypeInfo<LauncherPreferences> jsonTypeInfo;
+      if (!PreferencesJsonContext.TryGetTypeInfoForRuntimeCustomConverter<LauncherPreferences>(options, out jsonTypeInfo))
+      {
+        jsonTypeInfo = JsonMetadataServices.CreateObjectInfo<LauncherPreferences>(options, new JsonObjectInfoValues<LauncherPreferences>()
+        {
+          ObjectCreator = (Func<LauncherPreferences>) (() => new LauncherPreferences()),
+          PropertyMetadataInitializer = (Func<JsonSerializerContext, JsonPropertyInfo[]>) (_ => PreferencesJsonContext.LauncherPreferencesPropInit(options)),
+          ConstructorAttributeProviderFactory = (Func<ICustomAttributeProvider>) (() => (ICustomAttributeProvider) typeof (LauncherPreferences).GetConstructor(BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public, (Binder) null, Array.Empty<Type>(), (ParameterModifier[]) null)),
+          SerializeHandler = new Action<Utf8JsonWriter, LauncherPreferences>(this.LauncherPreferencesSerializeHandler)
+        });
+        jsonTypeInfo.NumberHandling = new JsonNumberHandling?();
+      }
+      jsonTypeInfo.OriginatingResolver = (IJsonTypeInfoResolver) this;
+      return jsonTypeInfo;
+    }
+
+    private static JsonPropertyInfo[] LauncherPreferencesPropInit(JsonSerializerOptions options)
+    {
+      JsonPropertyInfo[] jsonPropertyInfoArray = new JsonPropertyInfo[7];
+      int index1 = 0;
+      JsonPropertyInfoValues<string> jsonPropertyInfoValues1 = new JsonPropertyInfoValues<string>();
+      jsonPropertyInfoValues1.IsProperty = true;
+      jsonPropertyInfoValues1.IsPublic = true;
+      jsonPropertyInfoValues1.IsVirtual = false;
+      jsonPropertyInfoValues1.DeclaringType = typeof (LauncherPreferences);
+      jsonPropertyInfoValues1.Converter = (JsonConverter<string>) null;
+      jsonPropertyInfoValues1.Getter = (Func<object, string>) (obj => ((LauncherPreferences) obj).GtaFolder);
+      jsonPropertyInfoValues1.Setter = (Action<object, string>) ((obj, value) => ((LauncherPreferences) obj).GtaFolder = value);
+      jsonPropertyInfoValues1.IgnoreCondition = new JsonIgnoreCondition?();
+      jsonPropertyInfoValues1.HasJsonInclude = false;
+      jsonPropertyInfoValues1.IsExtensionData = false;
+      jsonPropertyInfoValues1.NumberHandling = new JsonNumberHandling?();
+      jsonPropertyInfoValues1.PropertyName = "GtaFolder";
+      jsonPropertyInfoValues1.JsonPropertyName = (string) null;
+      jsonPropertyInfoValues1.AttributeProviderFactory = new Func<ICustomAttributeProvider>(() => (ICustomAttributeProvider) typeof (LauncherPreferences).GetProperty("GtaFolder", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public, (Binder) null, typeof (string), Array.Empty<Type>(), (ParameterModifier[]) null));
+      JsonPropertyInfoValues<string> jsonPropertyInfoValues2 = jsonPropertyInfoValues1;
+      jsonPropertyInfoArray[index1] = JsonMetadataServices.CreatePropertyInfo<string>(options, jsonPropertyInfoValues2);
+      int index2 = 1;
+      JsonPropertyInfoValues<string> jsonPropertyInfoValues3 = new JsonPropertyInfoValues<string>();
+      jsonPropertyInfoValues3.IsProperty = true;
+      jsonPropertyInfoValues3.IsPublic = true;
+      jsonPropertyInfoValues3.IsVirtual = false;
+      jsonPropertyInfoValues3.DeclaringType = typeof (LauncherPreferences);
+      jsonPropertyInfoValues3.Converter = (JsonConverter<string>) null;
+      jsonPropertyInfoValues3.Getter = (Func<object, string>) (obj => ((LauncherPreferences) obj).OpenMpPath);
+      jsonPropertyInfoValues3.Setter = (Action<object, string>) ((obj, value) => ((LauncherPreferences) obj).OpenMpPath = value);
+      jsonPropertyInfoValues3.IgnoreCondition = new JsonIgnoreCondition?();
+      jsonPropertyInfoValues3.HasJsonInclude = false;
+      jsonPropertyInfoValues3.IsExtensionData = false;
+      jsonPropertyInfoValues3.NumberHandling = new JsonNumberHandling?();
+      jsonPropertyInfoValues3.PropertyName = "OpenMpPath";
+      jsonPropertyInfoValues3.JsonPropertyName = (string) null;
+      jsonPropertyInfoValues3.AttributeProviderFactory = new Func<ICustomAttributeProvider>(() => (ICustomAttributeProvider) typeof (LauncherPreferences).GetProperty("OpenMpPath", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public, (Binder) null, typeof (string), Array.Empty<Type>(), (ParameterModifier[]) null));
+      JsonPropertyInfoValues<string> jsonPropertyInfoValues4 = jsonPropertyInfoValues3;
+      jsonPropertyInfoArray[index2] = JsonMetadataServices.CreatePropertyInfo<string>(options, jsonPropertyInfoValues4);
+      int index3 = 2;
+      JsonPropertyInfoValues<string> jsonPropertyInfoValues5 = new JsonPropertyInfoValues<string>();
+      jsonPropertyInfoValues5.IsProperty = true;
+      jsonPropertyInfoValues5.IsPublic = true;
+      jsonPropertyInfoValues5.IsVirtual = false;
+      jsonPropertyInfoValues5.DeclaringType = typeof (LauncherPreferences);
+      jsonPropertyInfoValues5.Converter = (JsonConverter<string>) null;
+      jsonPropertyInfoValues5.Getter = (Func<object, string>) (obj => ((LauncherPreferences) obj).Nickname);
+      jsonPropertyInfoValues5.Setter = (Action<object, string>) ((obj, value) => ((LauncherPreferences) obj).Nickname = value);
+      jsonPropertyInfoValues5.IgnoreCondition = new JsonIgnoreCondition?();
+      jsonPropertyInfoValues5.HasJsonInclude = false;
+      jsonPropertyInfoValues5.IsExtensionData = false;
+      jsonPropertyInfoValues5.NumberHandling = new JsonNumberHandling?();
+      jsonPropertyInfoValues5.PropertyName = "Nickname";
+      jsonPropertyInfoValues5.JsonPropertyName = (string) null;
+      jsonPropertyInfoValues5.AttributeProviderFactory = new Func<ICustomAttributeProvider>(() => (ICustomAttributeProvider) typeof (LauncherPreferences).GetProperty("Nickname", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public, (Binder) null, typeof (string), Array.Empty<Type>(), (ParameterModifier[]) null));
+      JsonPropertyInfoValues<string> jsonPropertyInfoValues6 = jsonPropertyInfoValues5;
+      jsonPropertyInfoArray[index3] = JsonMetadataServices.CreatePropertyInfo<string>(options, jsonPropertyInfoValues6);
+      int index4 = 3;
+      JsonPropertyInfoValues<string> jsonPropertyInfoValues7 = new JsonPropertyInfoValues<string>();
+      jsonPropertyInfoValues7.IsProperty = true;
+      jsonPropertyInfoValues7.IsPublic = true;
+      jsonPropertyInfoValues7.IsVirtual = false;
+      jsonPropertyInfoValues7.DeclaringType = typeof (LauncherPreferences);
+      jsonPropertyInfoValues7.Converter = (JsonConverter<string>) null;
+      jsonPropertyInfoValues7.Getter = (Func<object, string>) (obj => ((LauncherPreferences) obj).RememberedForumName);
+      jsonPropertyInfoValues7.Setter = (Action<object, string>) ((obj, value) => ((LauncherPreferences) obj).RememberedForumName = value);
+      jsonPropertyInfoValues7.IgnoreCondition = new JsonIgnoreCondition?();
+      jsonPropertyInfoValues7.HasJsonInclude = false;
+      jsonPropertyInfoValues7.IsExtensionData = false;
+      jsonPropertyInfoValues7.NumberHandling = new JsonNumberHandling?();
+      jsonPropertyInfoValues7.PropertyName = "RememberedForumName";
+      jsonPropertyInfoValues7.JsonPropertyName = (string) null;
+      jsonPropertyInfoValues7.AttributeProviderFactory = new Func<ICustomAttributeProvider>(() => (ICustomAttributeProvider) typeof (LauncherPreferences).GetProperty("RememberedForumName", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public, (Binder) null, typeof (string), Array.Empty<Type>(), (ParameterModifier[]) null));
+      JsonPropertyInfoValues<string> jsonPropertyInfoValues8 = jsonPropertyInfoValues7;
+      jsonPropertyInfoArray[index4] = JsonMetadataServices.CreatePropertyInfo<string>(options, jsonPropertyInfoValues8);
+      int index5 = 4;
+      JsonPropertyInfoValues<bool> jsonPropertyInfoValues9 = new JsonPropertyInfoValues<bool>();
+      jsonPropertyInfoValues9.IsProperty = true;
+      jsonPropertyInfoValues9.IsPublic = true;
+      jsonPropertyInfoValues9.IsVirtual = false;
+      jsonPropertyInfoValues9.DeclaringType = typeof (LauncherPreferences);
+      jsonPropertyInfoValues9.Converter = (JsonConverter<bool>) null;
+      jsonPropertyInfoValues9.Getter = (Func<object, bool>) (obj => ((LauncherPreferences) obj).LightAppearance);
+      jsonPropertyInfoValues9.Setter = (Action<object, bool>) ((obj, value) => ((LauncherPreferences) obj).LightAppearance = value);
+      jsonPropertyInfoValues9.IgnoreCondition = new JsonIgnoreCondition?();
+      jsonPropertyInfoValues9.HasJsonInclude = false;
+      jsonPropertyInfoValues9.IsExtensionData = false;
+      jsonPropertyInfoValues9.NumberHandling = new JsonNumberHandling?();
+      jsonPropertyInfoValues9.PropertyName = "LightAppearance";
+      jsonPropertyInfoValues9.JsonPropertyName = (string) null;
+      jsonPropertyInfoValues9.AttributeProviderFactory = new Func<ICustomAttributeProvider>(() => (ICustomAttributeProvider) typeof (LauncherPreferences).GetProperty("LightAppearance", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public, (Binder) null, typeof (bool), Array.Empty<Type>(), (ParameterModifier[]) null));
+      JsonPropertyInfoValues<bool> jsonPropertyInfoValues10 = jsonPropertyInfoValues9;
+      jsonPropertyInfoArray[index5] = JsonMetadataServices.CreatePropertyInfo<bool>(options, jsonPropertyInfoValues10);
+      int index6 = 5;
+      JsonPropertyInfoValues<HashSet<string>> jsonPropertyInfoValues11 = new JsonPropertyInfoValues<HashSet<string>>();
+      jsonPropertyInfoValues11.IsProperty = true;
+      jsonPropertyInfoValues11.IsPublic = true;
+      jsonPropertyInfoValues11.IsVirtual = false;
+      jsonPropertyInfoValues11.DeclaringType = typeof (LauncherPreferences);
+      jsonPropertyInfoValues11.Converter = (JsonConverter<HashSet<string>>) null;
+      jsonPropertyInfoValues11.Getter = (Func<object, HashSet<string>>) (obj => ((LauncherPreferences) obj).LiveOptionalMods);
+      jsonPropertyInfoValues11.Setter = (Action<object, HashSet<string>>) ((obj, value) => ((LauncherPreferences) obj).LiveOptionalMods = value);
+      jsonPropertyInfoValues11.IgnoreCondition = new JsonIgnoreCondition?();
+      jsonPropertyInfoValues11.HasJsonInclude = false;
+      jsonPropertyInfoValues11.IsExtensionData = false;
+      jsonPropertyInfoValues11.NumberHandling = new JsonNumberHandling?();
+      jsonPropertyInfoValues11.PropertyName = "LiveOptionalMods";
+      jsonPropertyInfoValues11.JsonPropertyName = (string) null;
+      jsonPropertyInfoValues11.AttributeProviderFactory = new Func<ICustomAttributeProvider>(() => (ICustomAttributeProvider) typeof (LauncherPreferences).GetProperty("LiveOptionalMods", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public, (Binder) null, typeof (HashSet<string>), Array.Empty<Type>(), (ParameterModifier[]) null));
+      JsonPropertyInfoValues<HashSet<string>> jsonPropertyInfoValues12 = jsonPropertyInfoValues11;
+      jsonPropertyInfoArray[index6] = JsonMetadataServices.CreatePropertyInfo<HashSet<string>>(options, jsonPropertyInfoValues12);
+      jsonPropertyInfoArray[5].IsGetNullable = false;
+      jsonPropertyInfoArray[5].IsSetNullable = false;
+      int index7 = 6;
+      JsonPropertyInfoValues<HashSet<string>> jsonPropertyInfoValues13 = new JsonPropertyInfoValues<HashSet<string>>();
+      jsonPropertyInfoValues13.IsProperty = true;
+      jsonPropertyInfoValues13.IsPublic = true;
+      jsonPropertyInfoValues13.IsVirtual = false;
+      jsonPropertyInfoValues13.DeclaringType = typeof (LauncherPreferences);
+      jsonPropertyInfoValues13.Converter = (JsonConverter<HashSet<string>>) null;
+      jsonPropertyInfoValues13.Getter = (Func<object, HashSet<string>>) (obj => ((LauncherPreferences) obj).TestOptionalMods);
+      jsonPropertyInfoValues13.Setter = (Action<object, HashSet<string>>) ((obj, value) => ((LauncherPreferences) obj).TestOptionalMods = value);
+      jsonPropertyInfoValues13.IgnoreCondition = new JsonIgnoreCondition?();
+      jsonPropertyInfoValues13.HasJsonInclude = false;
+      jsonPropertyInfoValues13.IsExtensionData = false;
+      jsonPropertyInfoValues13.NumberHandling = new JsonNumberHandling?();
+      jsonPropertyInfoValues13.PropertyName = "TestOptionalMods";
+      jsonPropertyInfoValues13.JsonPropertyName = (string) null;
+      jsonPropertyInfoValues13.AttributeProviderFactory = new Func<ICustomAttributeProvider>(() => (ICustomAttributeProvider) typeof (LauncherPreferences).GetProperty("TestOptionalMods", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public, (Binder) null, typeof (HashSet<string>), Array.Empty<Type>(), (ParameterModifier[]) null));
+      JsonPropertyInfoValues<HashSet<string>> jsonPropertyInfoValues14 = jsonPropertyInfoValues13;
+      jsonPropertyInfoArray[index7] = JsonMetadataServices.CreatePropertyInfo<HashSet<string>>(options, jsonPropertyInfoValues14);
+      jsonPropertyInfoArray[6].IsGetNullable = false;
+      jsonPropertyInfoArray[6].IsSetNullable = false;
+      return jsonPropertyInfoArray;
+    }
+
+    private void LauncherPreferencesSerializeHandler(
+      Utf8JsonWriter writer,
+      LauncherPreferences value)
+    {
+      if (value == null)
+      {
+        writer.WriteNullValue();
+      }
+      else
+      {
+        writer.WriteStartObject();
+        writer.WriteString(PreferencesJsonContext.PropName_GtaFolder, value.GtaFolder);
+        writer.WriteString(PreferencesJsonContext.PropName_OpenMpPath, value.OpenMpPath);
+        writer.WriteString(PreferencesJsonContext.PropName_Nickname, value.Nickname);
+        writer.WriteString(PreferencesJsonContext.PropName_RememberedForumName, value.RememberedForumName);
+        writer.WriteBoolean(PreferencesJsonContext.PropName_LightAppearance, value.LightAppearance);
+        writer.WritePropertyName(PreferencesJsonContext.PropName_LiveOptionalMods);
+        this.HashSetStringSerializeHandler(writer, value.LiveOptionalMods);
+        writer.WritePropertyName(PreferencesJsonContext.PropName_TestOptionalMods);
+        this.HashSetStringSerializeHandler(writer, value.TestOptionalMods);
+        writer.WriteEndObject();
+      }
+    }
+
+    public JsonTypeInfo<LauncherSavedSession> LauncherSavedSession
+    {
+      get
+      {
+        return this._LauncherSavedSession ?? (this._LauncherSavedSession = (JsonTypeInfo<LauncherSavedSession>) this.Options.GetTypeInfo(typeof (LauncherSavedSession)));
+      }
+    }
+
+    private JsonTypeInfo<LauncherSavedSession> Create_LauncherSavedSession(
+      JsonSerializerOptions options)
+    {
+      JsonTypeInfo<LauncherSavedSession> jsonTypeInfo;
+      if (!PreferencesJsonContext.TryGetTypeInfoForRuntimeCustomConverter<LauncherSavedSession>(options, out jsonTypeInfo))
+      {
+        jsonTypeInfo = JsonMetadataServices.CreateObjectInfo<LauncherSavedSession>(options, new JsonObjectInfoValues<LauncherSavedSession>()
+        {
+          ObjectWithParameterizedConstructorCreator = (Func<object[], LauncherSavedSession>) (args => new LauncherSavedSession((string) args[0], (long) args[1], (string) args[2], (bool) args[3])),
+          PropertyMetadataInitializer = (Func<JsonSerializerContext, JsonPropertyInfo[]>) (_ => PreferencesJsonContext.LauncherSavedSessionPropInit(options)),
+          ConstructorParameterMetadataInitializer = new Func<JsonParameterInfoValues[]>(PreferencesJsonContext.LauncherSavedSessionCtorParamInit),
+          ConstructorAttributeProviderFactory = (Func<ICustomAttributeProvider>) (() => (ICustomAttributeProvider) typeof (LauncherSavedSession).GetConstructor(BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public, (Binder) null, new Type[4]
+          {
+            typeof (string),
+            typeof (long),
+            typeof (string),
+            typeof (bool)
+          }, (ParameterModifier[]) null)),
+          SerializeHandler = new Action<Utf8JsonWriter, LauncherSavedSession>(this.LauncherSavedSessionSerializeHandler)
+        });
+        jsonTypeInfo.NumberHandling = new JsonNumberHandling?();
+      }
+      jsonTypeInfo.OriginatingResolver = (IJsonTypeInfoResolver) this;
+      return jsonTypeInfo;
+    }
+
+    private static JsonPropertyInfo[] LauncherSavedSessionPropInit(JsonSerializerOptions options)
+    {
+      JsonPropertyInfo[] jsonPropertyInfoArray = new JsonPropertyInfo[4];
+      int index1 = 0;
+      JsonPropertyInfoValues<string> jsonPropertyInfoValues1 = new JsonPropertyInfoValues<string>();
+      jsonPropertyInfoValues1.IsProperty = true;
+      jsonPropertyInfoValues1.IsPublic = true;
+      jsonPropertyInfoValues1.IsVirtual = false;
+      jsonPropertyInfoValues1.DeclaringType = typeof (LauncherSavedSession);
+      jsonPropertyInfoValues1.Converter = (JsonConverter<string>) null;
+      jsonPropertyInfoValues1.Getter = (Func<object, string>) (obj => ((LauncherSavedSession) obj).Token);
+      jsonPropertyInfoValues1.Setter = (Action<object, string>) ((obj, value) => throw new InvalidOperationException("Setting init-only properties is not supported in source generation mode."));
+      jsonPropertyInfoValues1.IgnoreCondition = new JsonIgnoreCondition?();
+      jsonPropertyInfoValues1.HasJsonInclude = false;
+      jsonPropertyInfoValues1.IsExtensionData = false;
+      jsonPropertyInfoValues1.NumberHandling = new JsonNumberHandling?();
+      jsonPropertyInfoValues1.PropertyName = "Token";
+      jsonPropertyInfoValues1.JsonPropertyName = (string) null;
+      jsonPropertyInfoValues1.AttributeProviderFactory = new Func<ICustomAttributeProvider>(() => (ICustomAttributeProvider) typeof (LauncherSavedSession).GetProperty("Token", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public, (Binder) null, typeof (string), Array.Empty<Type>(), (ParameterModifier[]) null));
+      JsonPropertyInfoValues<string> jsonPropertyInfoValues2 = jsonPropertyInfoValues1;
+      JsonPropertyInfo propertyInfo1 = JsonMetadataServices.CreatePropertyInfo<string>(options, jsonPropertyInfoValues2);
+      propertyInfo1.IsGetNullable = false;
+      propertyInfo1.IsSetNullable = false;
+      jsonPropertyInfoArray[index1] = propertyInfo1;
+      int index2 = 1;
+      JsonPropertyInfoValues<long> jsonPropertyInfoValues3 = new JsonPropertyInfoValues<long>();
+      jsonPropertyInfoValues3.IsProperty = true;
+      jsonPropertyInfoValues3.IsPublic = true;
+      jsonPropertyInfoValues3.IsVirtual = false;
+      jsonPropertyInfoValues3.DeclaringType = typeof (LauncherSavedSession);
+      jsonPropertyInfoValues3.Converter = (JsonConverter<long>) null;
+      jsonPropertyInfoValues3.Getter = (Func<object, long>) (obj => ((LauncherSavedSession) obj).Expires);
+      jsonPropertyInfoValues3.Setter = (Action<object, long>) ((obj, value) => throw new InvalidOperationException("Setting init-only properties is not supported in source generation mode."));
+      jsonPropertyInfoValues3.IgnoreCondition = new JsonIgnoreCondition?();
+      jsonPropertyInfoValues3.HasJsonInclude = false;
+      jsonPropertyInfoValues3.IsExtensionData = false;
+      jsonPropertyInfoValues3.NumberHandling = new JsonNumberHandling?();
+      jsonPropertyInfoValues3.PropertyName = "Expires";
+      jsonPropertyInfoValues3.JsonPropertyName = (string) null;
+      jsonPropertyInfoValues3.AttributeProviderFactory = new Func<ICustomAttributeProvider>(() => (ICustomAttributeProvider) typeof (LauncherSavedSession).GetProperty("Expires", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public, (Binder) null, typeof (long), Array.Empty<Type>(), (ParameterModifier[]) null));
+      JsonPropertyInfoValues<long> jsonPropertyInfoValues4 = jsonPropertyInfoValues3;
+      jsonPropertyInfoArray[index2] = JsonMetadataServices.CreatePropertyInfo<long>(options, jsonPropertyInfoValues4);
+      int index3 = 2;
+      JsonPropertyInfoValues<string> jsonPropertyInfoValues5 = new JsonPropertyInfoValues<string>();
+      jsonPropertyInfoValues5.IsProperty = true;
+      jsonPropertyInfoValues5.IsPublic = true;
+      jsonPropertyInfoValues5.IsVirtual = false;
+      jsonPropertyInfoValues5.DeclaringType = typeof (LauncherSavedSession);
+      jsonPropertyInfoValues5.Converter = (JsonConverter<string>) null;
+      jsonPropertyInfoValues5.Getter = (Func<object, string>) (obj => ((LauncherSavedSession) obj).RefreshToken);
+      jsonPropertyInfoValues5.Setter = (Action<object, string>) ((obj, value) => throw new InvalidOperationException("Setting init-only properties is not supported in source generation mode."));
+      jsonPropertyInfoValues5.IgnoreCondition = new JsonIgnoreCondition?();
+      jsonPropertyInfoValues5.HasJsonInclude = false;
+      jsonPropertyInfoValues5.IsExtensionData = false;
+      jsonPropertyInfoValues5.NumberHandling = new JsonNumberHandling?();
+      jsonPropertyInfoValues5.PropertyName = "RefreshToken";
+      jsonPropertyInfoValues5.JsonPropertyName = (string) null;
+      jsonPropertyInfoValues5.AttributeProviderFactory = new Func<ICustomAttributeProvider>(() => (ICustomAttributeProvider) typeof (LauncherSavedSession).GetProperty("RefreshToken", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public, (Binder) null, typeof (string), Array.Empty<Type>(), (ParameterModifier[]) null));
+      JsonPropertyInfoValues<string> jsonPropertyInfoValues6 = jsonPropertyInfoValues5;
+      jsonPropertyInfoArray[index3] = JsonMetadataServices.CreatePropertyInfo<string>(options, jsonPropertyInfoValues6);
+      int index4 = 3;
+      JsonPropertyInfoValues<bool> jsonPropertyInfoValues7 = new JsonPropertyInfoValues<bool>();
+      jsonPropertyInfoValues7.IsProperty = true;
+      jsonPropertyInfoValues7.IsPublic = true;
+      jsonPropertyInfoValues7.IsVirtual = false;
+      jsonPropertyInfoValues7.DeclaringType = typeof (LauncherSavedSession);
+      jsonPropertyInfoValues7.Converter = (JsonConverter<bool>) null;
+      jsonPropertyInfoValues7.Getter = (Func<object, bool>) (obj => ((LauncherSavedSession) obj).RevocationPending);
+      jsonPropertyInfoValues7.Setter = (Action<object, bool>) ((obj, value) => throw new InvalidOperationException("Setting init-only properties is not supported in source generation mode."));
+      jsonPropertyInfoValues7.IgnoreCondition = new JsonIgnoreCondition?();
+      jsonPropertyInfoValues7.HasJsonInclude = false;
+      jsonPropertyInfoValues7.IsExtensionData = false;
+      jsonPropertyInfoValues7.NumberHandling = new JsonNumberHandling?();
+      jsonPropertyInfoValues7.PropertyName = "RevocationPending";
+      jsonPropertyInfoValues7.JsonPropertyName = (string) null;
+      jsonPropertyInfoValues7.AttributeProviderFactory = new Func<ICustomAttributeProvider>(() => (ICustomAttributeProvider) typeof (LauncherSavedSession).GetProperty("RevocationPending", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public, (Binder) null, typeof (bool), Array.Empty<Type>(), (ParameterModifier[]) null));
+      JsonPropertyInfoValues<bool> jsonPropertyInfoValues8 = jsonPropertyInfoValues7;
+      jsonPropertyInfoArray[index4] = JsonMetadataServices.CreatePropertyInfo<bool>(options, jsonPropertyInfoValues8);
+      return jsonPropertyInfoArray;
+    }
+
+    private void LauncherSavedSessionSerializeHandler(
+      Utf8JsonWriter writer,
+      LauncherSavedSession value)
+    {
+      if (value == null)
+      {
+        writer.WriteNullValue();
+      }
+      else
+      {
+        writer.WriteStartObject();
+        writer.WriteString(PreferencesJsonContext.PropName_Token, value.Token);
+        writer.WriteNumber(PreferencesJsonContext.PropName_Expires, value.Expires);
+        writer.WriteString(PreferencesJsonContext.PropName_RefreshToken, value.RefreshToken);
+        writer.WriteBoolean(PreferencesJsonContext.PropName_RevocationPending, value.RevocationPending);
+        writer.WriteEndObject();
+      }
+    }
+
+    private static JsonParameterInfoValues[] LauncherSavedSessionCtorParamInit()
+    {
+      return new JsonParameterInfoValues[4]
+      {
+        new JsonParameterInfoValues()
+        {
+          Name = "Token",
+          ParameterType = typeof (string),
+          Position = 0,
+          HasDefaultValue = false,
+          DefaultValue = (object) null,
+          IsNullable = false
+        },
+        new JsonParameterInfoValues()
+        {
+          Name = "Expires",
+          ParameterType = typeof (long),
+          Position = 1,
+          HasDefaultValue = false,
+          DefaultValue = (object) null,
+          IsNullable = false
+        },
+        new JsonParameterInfoValues()
+        {
+          Name = "RefreshToken",
+          ParameterType = typeof (string),
+          Position = 2,
+          HasDefaultValue = true,
+          DefaultValue = (object) null,
+          IsNullable = true
+        },
+        new JsonParameterInfoValues()
+        {
+          Name = "RevocationPending",
+          ParameterType = typeof (bool),
+          Position = 3,
+          HasDefaultValue = true,
+          DefaultValue = (object) false,
+          IsNullable = false
+        }
+      };
+    }
+
+    public JsonTypeInfo<long> Int64
+    {
+      get => this._Int64 ?? (this._Int64 = (JsonTypeInfo<long>) this.Options.GetTypeInfo(typeof (long)));
+    }
+
+    private JsonTypeInfo<long> Create_Int64(JsonSerializerOptions options)
+    {
+      JsonTypeInfo<long> jsonTypeInfo;
+      if (!PreferencesJsonContext.TryGetTypeInfoForRuntimeCustomConverter<long>(options, out jsonTypeInfo))
+      {
+        jsonTypeInfo = JsonMetadataServices.CreateValueInfo<long>(options, JsonMetadataServices.Int64Converter);
+      }
+      jsonTypeInfo.OriginatingResolver = (IJsonTypeInfoResolver) this;
+      return jsonTypeInfo;
+    }
+
+    public JsonTypeInfo<string> String
+    {
+      get => this._String ?? (this._String = (JsonTypeInfo<string>) this.Options.GetTypeInfo(typeof (string)));
+    }
+
+    private JsonTypeInfo<string> Create_String(JsonSerializerOptions options)
+    {
+      JsonTypeInfo<string> jsonTypeInfo;
+      if (!PreferencesJsonContext.TryGetTypeInfoForRuntimeCustomConverter<string>(options, out jsonTypeInfo))
+      {
+        jsonTypeInfo = JsonMetadataServices.CreateValueInfo<string>(options, JsonMetadataServices.StringConverter);
+      }
+      jsonTypeInfo.OriginatingResolver = (IJsonTypeInfoResolver) this;
+      return jsonTypeInfo;
+    }
+
+    private static bool TryGetTypeInfoForRuntimeCustomConverter<TJsonMetadataType>(
+      JsonSerializerOptions options,
+      out JsonTypeInfo<TJsonMetadataType> jsonTypeInfo)
+    {
+      JsonConverter runtimeConverterForType = PreferencesJsonContext.GetRuntimeConverterForType(typeof (TJsonMetadataType), options);
+      if (runtimeConverterForType != null)
+      {
+        jsonTypeInfo = JsonMetadataServices.CreateValueInfo<TJsonMetadataType>(options, runtimeConverterForType);
+        return true;
+      }
+      jsonTypeInfo = (JsonTypeInfo<TJsonMetadataType>) null;
+      return false;
+    }
+
+    private static JsonConverter GetRuntimeConverterForType(
+      Type type,
+      JsonSerializerOptions options)
+    {
+      for (int index = 0; index < options.Converters.Count; ++index)
+      {
+        JsonConverter converter = options.Converters[index];
+        if (converter != null && converter.CanConvert(type))
+          return PreferencesJsonContext.ExpandConverter(type, converter, options, false);
+      }
+      return (JsonConverter) null;
+    }
+
+    private static JsonConverter ExpandConverter(
+      Type type,
+      JsonConverter converter,
+      JsonSerializerOptions options,
+      bool validateCanConvert = true)
+    {
+      if (validateCanConvert && !converter.CanConvert(type))
+        throw new InvalidOperationException($"The converter '{converter.GetType()}' is not compatible with the type '{type}'.");
+      if (converter is JsonConverterFactory jsonConverterFactory)
+      {
+        converter = jsonConverterFactory.CreateConverter(type, options);
+        if (converter == null || converter is JsonConverterFactory)
+          throw new InvalidOperationException($"The converter '{jsonConverterFactory.GetType()}' cannot return null or a JsonConverterFactory instance.");
+      }
+      return converter;
+    }
+
+    public override JsonTypeInfo GetTypeInfo(Type type)
+    {
+      JsonTypeInfo typeInfo;
+      this.Options.TryGetTypeInfo(type, out typeInfo);
+      return typeInfo;
+    }
+
+    JsonTypeInfo IJsonTypeInfoResolver.GetTypeInfo(
+      Type type,
+      JsonSerializerOptions options)
+    {
+      if (type == typeof (bool))
+        return (JsonTypeInfo) this.Create_Boolean(options);
+      if (type == typeof (HashSet<string>))
+        return (JsonTypeInfo) this.Create_HashSetString(options);
+      if (type == typeof (LauncherPreferences))
+        return (JsonTypeInfo) this.Create_LauncherPreferences(options);
+      if (type == typeof (LauncherSavedSession))
+        return (JsonTypeInfo) this.Create_LauncherSavedSession(options);
+      if (type == typeof (long))
+        return (JsonTypeInfo) this.Create_Int64(options);
+      return type == typeof (string) ? (JsonTypeInfo) this.Create_String(options) : (JsonTypeInfo) null;
+    }
+
+    private static JsonEncodedText PropName_GtaFolder { get; } = JsonEncodedText.Encode("GtaFolder", (JavaScriptEncoder) null);
+
+    private static JsonEncodedText PropName_OpenMpPath { get; } = JsonEncodedText.Encode("OpenMpPath", (JavaScriptEncoder) null);
+
+    private static JsonEncodedText PropName_Nickname { get; } = JsonEncodedText.Encode("Nickname", (JavaScriptEncoder) null);
+
+    private static JsonEncodedText PropName_RememberedForumName { get; } = JsonEncodedText.Encode("RememberedForumName", (JavaScriptEncoder) null);
+
+    private static JsonEncodedText PropName_LightAppearance { get; } = JsonEncodedText.Encode("LightAppearance", (JavaScriptEncoder) null);
+
+    private static JsonEncodedText PropName_LiveOptionalMods { get; } = JsonEncodedText.Encode("LiveOptionalMods", (JavaScriptEncoder) null);
+
+    private static JsonEncodedText PropName_TestOptionalMods { get; } = JsonEncodedText.Encode("TestOptionalMods", (JavaScriptEncoder) null);
+
+    private static JsonEncodedText PropName_Token { get; } = JsonEncodedText.Encode("Token", (JavaScriptEncoder) null);
+
+    private static JsonEncodedText PropName_Expires { get; } = JsonEncodedText.Encode("Expires", (JavaScriptEncoder) null);
+
+    private static JsonEncodedText PropName_RefreshToken { get; } = JsonEncodedText.Encode("RefreshToken", (JavaScriptEncoder) null);
+
+    private static JsonEncodedText PropName_RevocationPending { get; } = JsonEncodedText.Encode("RevocationPending", (JavaScriptEncoder) null);
+  }
+}
