@@ -332,7 +332,7 @@ public partial class MainWindow : Window
     private void RefreshFolder()
     {
         var result = GtaInstallation.Check(preferences.GtaFolder);
-        gtaFound = result.Ok;
+        gtaFound = result.Valid;
         GtaSetupCard.Visibility = gtaFound || app.IsPreview ? Visibility.Collapsed : Visibility.Visible;
         FolderDetails.Text = result.Message;
         SettingsGtaFolder.Text = preferences.GtaFolder;
@@ -351,7 +351,7 @@ public partial class MainWindow : Window
         if (dialog.ShowDialog(this) != true) return;
         var result = GtaInstallation.Check(dialog.FolderName);
         // An invalid folder is reported but never replaces the saved one.
-        if (!result.Ok)
+        if (!result.Valid)
         {
             FolderDetails.Text = result.Message;
             SettingsNotice.Text = result.Message;
@@ -1403,4 +1403,13 @@ public partial class MainWindow : Window
         ModsPage.Visibility = active == ModsPage ? Visibility.Visible : Visibility.Collapsed;
         DiagnosticsPage.Visibility = active == DiagnosticsPage ? Visibility.Visible : Visibility.Collapsed;
     }
+
+    private void SignInWithForum(object sender, RoutedEventArgs e) => throw new NotImplementedException();
+
+    private Task FinishSignInAsync(LauncherAccountClient.Session session, CancellationTokenSource request)
+        => throw new NotImplementedException();
+
+    private Task ReloadCharactersAsync(long? selectedId = null) => throw new NotImplementedException();
+
+    private Task LaunchGameAsync(LauncherCharacter? character = null) => throw new NotImplementedException();
 }

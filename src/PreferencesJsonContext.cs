@@ -125,131 +125,145 @@ namespace Fenvator.Launcher
     {
       JsonPropertyInfo[] jsonPropertyInfoArray = new JsonPropertyInfo[7];
       int index1 = 0;
-      JsonPropertyInfoValues<string> jsonPropertyInfoValues1 = new JsonPropertyInfoValues<string>();
-      jsonPropertyInfoValues1.IsProperty = true;
-      jsonPropertyInfoValues1.IsPublic = true;
-      jsonPropertyInfoValues1.IsVirtual = false;
-      jsonPropertyInfoValues1.DeclaringType = typeof (LauncherPreferences);
-      jsonPropertyInfoValues1.Converter = (JsonConverter<string>) null;
-      jsonPropertyInfoValues1.Getter = (Func<object, string>) (obj => ((LauncherPreferences) obj).GtaFolder);
-      jsonPropertyInfoValues1.Setter = (Action<object, string>) ((obj, value) => ((LauncherPreferences) obj).GtaFolder = value);
-      jsonPropertyInfoValues1.IgnoreCondition = new JsonIgnoreCondition?();
-      jsonPropertyInfoValues1.HasJsonInclude = false;
-      jsonPropertyInfoValues1.IsExtensionData = false;
-      jsonPropertyInfoValues1.NumberHandling = new JsonNumberHandling?();
-      jsonPropertyInfoValues1.PropertyName = "GtaFolder";
-      jsonPropertyInfoValues1.JsonPropertyName = (string) null;
-      jsonPropertyInfoValues1.AttributeProviderFactory = new Func<ICustomAttributeProvider>(() => (ICustomAttributeProvider) typeof (LauncherPreferences).GetProperty("GtaFolder", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public, (Binder) null, typeof (string), Array.Empty<Type>(), (ParameterModifier[]) null));
+      JsonPropertyInfoValues<string> jsonPropertyInfoValues1 = new JsonPropertyInfoValues<string>()
+      {
+        IsProperty = true,
+        IsPublic = true,
+        IsVirtual = false,
+        DeclaringType = typeof (LauncherPreferences),
+        Converter = (JsonConverter<string>) null,
+        Getter = (Func<object, string>) (obj => ((LauncherPreferences) obj).GtaFolder),
+        Setter = (Action<object, string>) ((obj, value) => ((LauncherPreferences) obj).GtaFolder = value),
+        IgnoreCondition = new JsonIgnoreCondition?(),
+        HasJsonInclude = false,
+        IsExtensionData = false,
+        NumberHandling = new JsonNumberHandling?(),
+        PropertyName = "GtaFolder",
+        JsonPropertyName = (string) null,
+        AttributeProviderFactory = new Func<ICustomAttributeProvider>(() => (ICustomAttributeProvider) typeof (LauncherPreferences).GetProperty("GtaFolder", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public, (Binder) null, typeof (string), Array.Empty<Type>(), (ParameterModifier[]) null))
+      };
       JsonPropertyInfoValues<string> jsonPropertyInfoValues2 = jsonPropertyInfoValues1;
       jsonPropertyInfoArray[index1] = JsonMetadataServices.CreatePropertyInfo<string>(options, jsonPropertyInfoValues2);
       int index2 = 1;
-      JsonPropertyInfoValues<string> jsonPropertyInfoValues3 = new JsonPropertyInfoValues<string>();
-      jsonPropertyInfoValues3.IsProperty = true;
-      jsonPropertyInfoValues3.IsPublic = true;
-      jsonPropertyInfoValues3.IsVirtual = false;
-      jsonPropertyInfoValues3.DeclaringType = typeof (LauncherPreferences);
-      jsonPropertyInfoValues3.Converter = (JsonConverter<string>) null;
-      jsonPropertyInfoValues3.Getter = (Func<object, string>) (obj => ((LauncherPreferences) obj).OpenMpPath);
-      jsonPropertyInfoValues3.Setter = (Action<object, string>) ((obj, value) => ((LauncherPreferences) obj).OpenMpPath = value);
-      jsonPropertyInfoValues3.IgnoreCondition = new JsonIgnoreCondition?();
-      jsonPropertyInfoValues3.HasJsonInclude = false;
-      jsonPropertyInfoValues3.IsExtensionData = false;
-      jsonPropertyInfoValues3.NumberHandling = new JsonNumberHandling?();
-      jsonPropertyInfoValues3.PropertyName = "OpenMpPath";
-      jsonPropertyInfoValues3.JsonPropertyName = (string) null;
-      jsonPropertyInfoValues3.AttributeProviderFactory = new Func<ICustomAttributeProvider>(() => (ICustomAttributeProvider) typeof (LauncherPreferences).GetProperty("OpenMpPath", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public, (Binder) null, typeof (string), Array.Empty<Type>(), (ParameterModifier[]) null));
+      JsonPropertyInfoValues<string> jsonPropertyInfoValues3 = new JsonPropertyInfoValues<string>()
+      {
+        IsProperty = true,
+        IsPublic = true,
+        IsVirtual = false,
+        DeclaringType = typeof (LauncherPreferences),
+        Converter = (JsonConverter<string>) null,
+        Getter = (Func<object, string>) (obj => ((LauncherPreferences) obj).OpenMpPath),
+        Setter = (Action<object, string>) ((obj, value) => ((LauncherPreferences) obj).OpenMpPath = value),
+        IgnoreCondition = new JsonIgnoreCondition?(),
+        HasJsonInclude = false,
+        IsExtensionData = false,
+        NumberHandling = new JsonNumberHandling?(),
+        PropertyName = "OpenMpPath",
+        JsonPropertyName = (string) null,
+        AttributeProviderFactory = new Func<ICustomAttributeProvider>(() => (ICustomAttributeProvider) typeof (LauncherPreferences).GetProperty("OpenMpPath", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public, (Binder) null, typeof (string), Array.Empty<Type>(), (ParameterModifier[]) null))
+      };
       JsonPropertyInfoValues<string> jsonPropertyInfoValues4 = jsonPropertyInfoValues3;
       jsonPropertyInfoArray[index2] = JsonMetadataServices.CreatePropertyInfo<string>(options, jsonPropertyInfoValues4);
       int index3 = 2;
-      JsonPropertyInfoValues<string> jsonPropertyInfoValues5 = new JsonPropertyInfoValues<string>();
-      jsonPropertyInfoValues5.IsProperty = true;
-      jsonPropertyInfoValues5.IsPublic = true;
-      jsonPropertyInfoValues5.IsVirtual = false;
-      jsonPropertyInfoValues5.DeclaringType = typeof (LauncherPreferences);
-      jsonPropertyInfoValues5.Converter = (JsonConverter<string>) null;
-      jsonPropertyInfoValues5.Getter = (Func<object, string>) (obj => ((LauncherPreferences) obj).Nickname);
-      jsonPropertyInfoValues5.Setter = (Action<object, string>) ((obj, value) => ((LauncherPreferences) obj).Nickname = value);
-      jsonPropertyInfoValues5.IgnoreCondition = new JsonIgnoreCondition?();
-      jsonPropertyInfoValues5.HasJsonInclude = false;
-      jsonPropertyInfoValues5.IsExtensionData = false;
-      jsonPropertyInfoValues5.NumberHandling = new JsonNumberHandling?();
-      jsonPropertyInfoValues5.PropertyName = "Nickname";
-      jsonPropertyInfoValues5.JsonPropertyName = (string) null;
-      jsonPropertyInfoValues5.AttributeProviderFactory = new Func<ICustomAttributeProvider>(() => (ICustomAttributeProvider) typeof (LauncherPreferences).GetProperty("Nickname", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public, (Binder) null, typeof (string), Array.Empty<Type>(), (ParameterModifier[]) null));
+      JsonPropertyInfoValues<string> jsonPropertyInfoValues5 = new JsonPropertyInfoValues<string>()
+      {
+        IsProperty = true,
+        IsPublic = true,
+        IsVirtual = false,
+        DeclaringType = typeof (LauncherPreferences),
+        Converter = (JsonConverter<string>) null,
+        Getter = (Func<object, string>) (obj => ((LauncherPreferences) obj).Nickname),
+        Setter = (Action<object, string>) ((obj, value) => ((LauncherPreferences) obj).Nickname = value),
+        IgnoreCondition = new JsonIgnoreCondition?(),
+        HasJsonInclude = false,
+        IsExtensionData = false,
+        NumberHandling = new JsonNumberHandling?(),
+        PropertyName = "Nickname",
+        JsonPropertyName = (string) null,
+        AttributeProviderFactory = new Func<ICustomAttributeProvider>(() => (ICustomAttributeProvider) typeof (LauncherPreferences).GetProperty("Nickname", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public, (Binder) null, typeof (string), Array.Empty<Type>(), (ParameterModifier[]) null))
+      };
       JsonPropertyInfoValues<string> jsonPropertyInfoValues6 = jsonPropertyInfoValues5;
       jsonPropertyInfoArray[index3] = JsonMetadataServices.CreatePropertyInfo<string>(options, jsonPropertyInfoValues6);
       int index4 = 3;
-      JsonPropertyInfoValues<string> jsonPropertyInfoValues7 = new JsonPropertyInfoValues<string>();
-      jsonPropertyInfoValues7.IsProperty = true;
-      jsonPropertyInfoValues7.IsPublic = true;
-      jsonPropertyInfoValues7.IsVirtual = false;
-      jsonPropertyInfoValues7.DeclaringType = typeof (LauncherPreferences);
-      jsonPropertyInfoValues7.Converter = (JsonConverter<string>) null;
-      jsonPropertyInfoValues7.Getter = (Func<object, string>) (obj => ((LauncherPreferences) obj).RememberedForumName);
-      jsonPropertyInfoValues7.Setter = (Action<object, string>) ((obj, value) => ((LauncherPreferences) obj).RememberedForumName = value);
-      jsonPropertyInfoValues7.IgnoreCondition = new JsonIgnoreCondition?();
-      jsonPropertyInfoValues7.HasJsonInclude = false;
-      jsonPropertyInfoValues7.IsExtensionData = false;
-      jsonPropertyInfoValues7.NumberHandling = new JsonNumberHandling?();
-      jsonPropertyInfoValues7.PropertyName = "RememberedForumName";
-      jsonPropertyInfoValues7.JsonPropertyName = (string) null;
-      jsonPropertyInfoValues7.AttributeProviderFactory = new Func<ICustomAttributeProvider>(() => (ICustomAttributeProvider) typeof (LauncherPreferences).GetProperty("RememberedForumName", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public, (Binder) null, typeof (string), Array.Empty<Type>(), (ParameterModifier[]) null));
+      JsonPropertyInfoValues<string> jsonPropertyInfoValues7 = new JsonPropertyInfoValues<string>()
+      {
+        IsProperty = true,
+        IsPublic = true,
+        IsVirtual = false,
+        DeclaringType = typeof (LauncherPreferences),
+        Converter = (JsonConverter<string>) null,
+        Getter = (Func<object, string>) (obj => ((LauncherPreferences) obj).RememberedForumName),
+        Setter = (Action<object, string>) ((obj, value) => ((LauncherPreferences) obj).RememberedForumName = value),
+        IgnoreCondition = new JsonIgnoreCondition?(),
+        HasJsonInclude = false,
+        IsExtensionData = false,
+        NumberHandling = new JsonNumberHandling?(),
+        PropertyName = "RememberedForumName",
+        JsonPropertyName = (string) null,
+        AttributeProviderFactory = new Func<ICustomAttributeProvider>(() => (ICustomAttributeProvider) typeof (LauncherPreferences).GetProperty("RememberedForumName", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public, (Binder) null, typeof (string), Array.Empty<Type>(), (ParameterModifier[]) null))
+      };
       JsonPropertyInfoValues<string> jsonPropertyInfoValues8 = jsonPropertyInfoValues7;
       jsonPropertyInfoArray[index4] = JsonMetadataServices.CreatePropertyInfo<string>(options, jsonPropertyInfoValues8);
       int index5 = 4;
-      JsonPropertyInfoValues<bool> jsonPropertyInfoValues9 = new JsonPropertyInfoValues<bool>();
-      jsonPropertyInfoValues9.IsProperty = true;
-      jsonPropertyInfoValues9.IsPublic = true;
-      jsonPropertyInfoValues9.IsVirtual = false;
-      jsonPropertyInfoValues9.DeclaringType = typeof (LauncherPreferences);
-      jsonPropertyInfoValues9.Converter = (JsonConverter<bool>) null;
-      jsonPropertyInfoValues9.Getter = (Func<object, bool>) (obj => ((LauncherPreferences) obj).LightAppearance);
-      jsonPropertyInfoValues9.Setter = (Action<object, bool>) ((obj, value) => ((LauncherPreferences) obj).LightAppearance = value);
-      jsonPropertyInfoValues9.IgnoreCondition = new JsonIgnoreCondition?();
-      jsonPropertyInfoValues9.HasJsonInclude = false;
-      jsonPropertyInfoValues9.IsExtensionData = false;
-      jsonPropertyInfoValues9.NumberHandling = new JsonNumberHandling?();
-      jsonPropertyInfoValues9.PropertyName = "LightAppearance";
-      jsonPropertyInfoValues9.JsonPropertyName = (string) null;
-      jsonPropertyInfoValues9.AttributeProviderFactory = new Func<ICustomAttributeProvider>(() => (ICustomAttributeProvider) typeof (LauncherPreferences).GetProperty("LightAppearance", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public, (Binder) null, typeof (bool), Array.Empty<Type>(), (ParameterModifier[]) null));
+      JsonPropertyInfoValues<bool> jsonPropertyInfoValues9 = new JsonPropertyInfoValues<bool>()
+      {
+        IsProperty = true,
+        IsPublic = true,
+        IsVirtual = false,
+        DeclaringType = typeof (LauncherPreferences),
+        Converter = (JsonConverter<bool>) null,
+        Getter = (Func<object, bool>) (obj => ((LauncherPreferences) obj).LightAppearance),
+        Setter = (Action<object, bool>) ((obj, value) => ((LauncherPreferences) obj).LightAppearance = value),
+        IgnoreCondition = new JsonIgnoreCondition?(),
+        HasJsonInclude = false,
+        IsExtensionData = false,
+        NumberHandling = new JsonNumberHandling?(),
+        PropertyName = "LightAppearance",
+        JsonPropertyName = (string) null,
+        AttributeProviderFactory = new Func<ICustomAttributeProvider>(() => (ICustomAttributeProvider) typeof (LauncherPreferences).GetProperty("LightAppearance", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public, (Binder) null, typeof (bool), Array.Empty<Type>(), (ParameterModifier[]) null))
+      };
       JsonPropertyInfoValues<bool> jsonPropertyInfoValues10 = jsonPropertyInfoValues9;
       jsonPropertyInfoArray[index5] = JsonMetadataServices.CreatePropertyInfo<bool>(options, jsonPropertyInfoValues10);
       int index6 = 5;
-      JsonPropertyInfoValues<HashSet<string>> jsonPropertyInfoValues11 = new JsonPropertyInfoValues<HashSet<string>>();
-      jsonPropertyInfoValues11.IsProperty = true;
-      jsonPropertyInfoValues11.IsPublic = true;
-      jsonPropertyInfoValues11.IsVirtual = false;
-      jsonPropertyInfoValues11.DeclaringType = typeof (LauncherPreferences);
-      jsonPropertyInfoValues11.Converter = (JsonConverter<HashSet<string>>) null;
-      jsonPropertyInfoValues11.Getter = (Func<object, HashSet<string>>) (obj => ((LauncherPreferences) obj).LiveOptionalMods);
-      jsonPropertyInfoValues11.Setter = (Action<object, HashSet<string>>) ((obj, value) => ((LauncherPreferences) obj).LiveOptionalMods = value);
-      jsonPropertyInfoValues11.IgnoreCondition = new JsonIgnoreCondition?();
-      jsonPropertyInfoValues11.HasJsonInclude = false;
-      jsonPropertyInfoValues11.IsExtensionData = false;
-      jsonPropertyInfoValues11.NumberHandling = new JsonNumberHandling?();
-      jsonPropertyInfoValues11.PropertyName = "LiveOptionalMods";
-      jsonPropertyInfoValues11.JsonPropertyName = (string) null;
-      jsonPropertyInfoValues11.AttributeProviderFactory = new Func<ICustomAttributeProvider>(() => (ICustomAttributeProvider) typeof (LauncherPreferences).GetProperty("LiveOptionalMods", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public, (Binder) null, typeof (HashSet<string>), Array.Empty<Type>(), (ParameterModifier[]) null));
+      JsonPropertyInfoValues<HashSet<string>> jsonPropertyInfoValues11 = new JsonPropertyInfoValues<HashSet<string>>()
+      {
+        IsProperty = true,
+        IsPublic = true,
+        IsVirtual = false,
+        DeclaringType = typeof (LauncherPreferences),
+        Converter = (JsonConverter<HashSet<string>>) null,
+        Getter = (Func<object, HashSet<string>>) (obj => ((LauncherPreferences) obj).LiveOptionalMods),
+        Setter = (Action<object, HashSet<string>>) ((obj, value) => ((LauncherPreferences) obj).LiveOptionalMods = value),
+        IgnoreCondition = new JsonIgnoreCondition?(),
+        HasJsonInclude = false,
+        IsExtensionData = false,
+        NumberHandling = new JsonNumberHandling?(),
+        PropertyName = "LiveOptionalMods",
+        JsonPropertyName = (string) null,
+        AttributeProviderFactory = new Func<ICustomAttributeProvider>(() => (ICustomAttributeProvider) typeof (LauncherPreferences).GetProperty("LiveOptionalMods", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public, (Binder) null, typeof (HashSet<string>), Array.Empty<Type>(), (ParameterModifier[]) null))
+      };
       JsonPropertyInfoValues<HashSet<string>> jsonPropertyInfoValues12 = jsonPropertyInfoValues11;
       jsonPropertyInfoArray[index6] = JsonMetadataServices.CreatePropertyInfo<HashSet<string>>(options, jsonPropertyInfoValues12);
       jsonPropertyInfoArray[5].IsGetNullable = false;
       jsonPropertyInfoArray[5].IsSetNullable = false;
       int index7 = 6;
-      JsonPropertyInfoValues<HashSet<string>> jsonPropertyInfoValues13 = new JsonPropertyInfoValues<HashSet<string>>();
-      jsonPropertyInfoValues13.IsProperty = true;
-      jsonPropertyInfoValues13.IsPublic = true;
-      jsonPropertyInfoValues13.IsVirtual = false;
-      jsonPropertyInfoValues13.DeclaringType = typeof (LauncherPreferences);
-      jsonPropertyInfoValues13.Converter = (JsonConverter<HashSet<string>>) null;
-      jsonPropertyInfoValues13.Getter = (Func<object, HashSet<string>>) (obj => ((LauncherPreferences) obj).TestOptionalMods);
-      jsonPropertyInfoValues13.Setter = (Action<object, HashSet<string>>) ((obj, value) => ((LauncherPreferences) obj).TestOptionalMods = value);
-      jsonPropertyInfoValues13.IgnoreCondition = new JsonIgnoreCondition?();
-      jsonPropertyInfoValues13.HasJsonInclude = false;
-      jsonPropertyInfoValues13.IsExtensionData = false;
-      jsonPropertyInfoValues13.NumberHandling = new JsonNumberHandling?();
-      jsonPropertyInfoValues13.PropertyName = "TestOptionalMods";
-      jsonPropertyInfoValues13.JsonPropertyName = (string) null;
-      jsonPropertyInfoValues13.AttributeProviderFactory = new Func<ICustomAttributeProvider>(() => (ICustomAttributeProvider) typeof (LauncherPreferences).GetProperty("TestOptionalMods", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public, (Binder) null, typeof (HashSet<string>), Array.Empty<Type>(), (ParameterModifier[]) null));
+      JsonPropertyInfoValues<HashSet<string>> jsonPropertyInfoValues13 = new JsonPropertyInfoValues<HashSet<string>>()
+      {
+        IsProperty = true,
+        IsPublic = true,
+        IsVirtual = false,
+        DeclaringType = typeof (LauncherPreferences),
+        Converter = (JsonConverter<HashSet<string>>) null,
+        Getter = (Func<object, HashSet<string>>) (obj => ((LauncherPreferences) obj).TestOptionalMods),
+        Setter = (Action<object, HashSet<string>>) ((obj, value) => ((LauncherPreferences) obj).TestOptionalMods = value),
+        IgnoreCondition = new JsonIgnoreCondition?(),
+        HasJsonInclude = false,
+        IsExtensionData = false,
+        NumberHandling = new JsonNumberHandling?(),
+        PropertyName = "TestOptionalMods",
+        JsonPropertyName = (string) null,
+        AttributeProviderFactory = new Func<ICustomAttributeProvider>(() => (ICustomAttributeProvider) typeof (LauncherPreferences).GetProperty("TestOptionalMods", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public, (Binder) null, typeof (HashSet<string>), Array.Empty<Type>(), (ParameterModifier[]) null))
+      };
       JsonPropertyInfoValues<HashSet<string>> jsonPropertyInfoValues14 = jsonPropertyInfoValues13;
       jsonPropertyInfoArray[index7] = JsonMetadataServices.CreatePropertyInfo<HashSet<string>>(options, jsonPropertyInfoValues14);
       jsonPropertyInfoArray[6].IsGetNullable = false;
@@ -319,78 +333,86 @@ namespace Fenvator.Launcher
     {
       JsonPropertyInfo[] jsonPropertyInfoArray = new JsonPropertyInfo[4];
       int index1 = 0;
-      JsonPropertyInfoValues<string> jsonPropertyInfoValues1 = new JsonPropertyInfoValues<string>();
-      jsonPropertyInfoValues1.IsProperty = true;
-      jsonPropertyInfoValues1.IsPublic = true;
-      jsonPropertyInfoValues1.IsVirtual = false;
-      jsonPropertyInfoValues1.DeclaringType = typeof (LauncherSavedSession);
-      jsonPropertyInfoValues1.Converter = (JsonConverter<string>) null;
-      jsonPropertyInfoValues1.Getter = (Func<object, string>) (obj => ((LauncherSavedSession) obj).Token);
-      jsonPropertyInfoValues1.Setter = (Action<object, string>) ((obj, value) => throw new InvalidOperationException("Setting init-only properties is not supported in source generation mode."));
-      jsonPropertyInfoValues1.IgnoreCondition = new JsonIgnoreCondition?();
-      jsonPropertyInfoValues1.HasJsonInclude = false;
-      jsonPropertyInfoValues1.IsExtensionData = false;
-      jsonPropertyInfoValues1.NumberHandling = new JsonNumberHandling?();
-      jsonPropertyInfoValues1.PropertyName = "Token";
-      jsonPropertyInfoValues1.JsonPropertyName = (string) null;
-      jsonPropertyInfoValues1.AttributeProviderFactory = new Func<ICustomAttributeProvider>(() => (ICustomAttributeProvider) typeof (LauncherSavedSession).GetProperty("Token", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public, (Binder) null, typeof (string), Array.Empty<Type>(), (ParameterModifier[]) null));
+      JsonPropertyInfoValues<string> jsonPropertyInfoValues1 = new JsonPropertyInfoValues<string>()
+      {
+        IsProperty = true,
+        IsPublic = true,
+        IsVirtual = false,
+        DeclaringType = typeof (LauncherSavedSession),
+        Converter = (JsonConverter<string>) null,
+        Getter = (Func<object, string>) (obj => ((LauncherSavedSession) obj).Token),
+        Setter = (Action<object, string>) ((obj, value) => throw new InvalidOperationException("Setting init-only properties is not supported in source generation mode.")),
+        IgnoreCondition = new JsonIgnoreCondition?(),
+        HasJsonInclude = false,
+        IsExtensionData = false,
+        NumberHandling = new JsonNumberHandling?(),
+        PropertyName = "Token",
+        JsonPropertyName = (string) null,
+        AttributeProviderFactory = new Func<ICustomAttributeProvider>(() => (ICustomAttributeProvider) typeof (LauncherSavedSession).GetProperty("Token", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public, (Binder) null, typeof (string), Array.Empty<Type>(), (ParameterModifier[]) null))
+      };
       JsonPropertyInfoValues<string> jsonPropertyInfoValues2 = jsonPropertyInfoValues1;
       JsonPropertyInfo propertyInfo1 = JsonMetadataServices.CreatePropertyInfo<string>(options, jsonPropertyInfoValues2);
       propertyInfo1.IsGetNullable = false;
       propertyInfo1.IsSetNullable = false;
       jsonPropertyInfoArray[index1] = propertyInfo1;
       int index2 = 1;
-      JsonPropertyInfoValues<long> jsonPropertyInfoValues3 = new JsonPropertyInfoValues<long>();
-      jsonPropertyInfoValues3.IsProperty = true;
-      jsonPropertyInfoValues3.IsPublic = true;
-      jsonPropertyInfoValues3.IsVirtual = false;
-      jsonPropertyInfoValues3.DeclaringType = typeof (LauncherSavedSession);
-      jsonPropertyInfoValues3.Converter = (JsonConverter<long>) null;
-      jsonPropertyInfoValues3.Getter = (Func<object, long>) (obj => ((LauncherSavedSession) obj).Expires);
-      jsonPropertyInfoValues3.Setter = (Action<object, long>) ((obj, value) => throw new InvalidOperationException("Setting init-only properties is not supported in source generation mode."));
-      jsonPropertyInfoValues3.IgnoreCondition = new JsonIgnoreCondition?();
-      jsonPropertyInfoValues3.HasJsonInclude = false;
-      jsonPropertyInfoValues3.IsExtensionData = false;
-      jsonPropertyInfoValues3.NumberHandling = new JsonNumberHandling?();
-      jsonPropertyInfoValues3.PropertyName = "Expires";
-      jsonPropertyInfoValues3.JsonPropertyName = (string) null;
-      jsonPropertyInfoValues3.AttributeProviderFactory = new Func<ICustomAttributeProvider>(() => (ICustomAttributeProvider) typeof (LauncherSavedSession).GetProperty("Expires", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public, (Binder) null, typeof (long), Array.Empty<Type>(), (ParameterModifier[]) null));
+      JsonPropertyInfoValues<long> jsonPropertyInfoValues3 = new JsonPropertyInfoValues<long>()
+      {
+        IsProperty = true,
+        IsPublic = true,
+        IsVirtual = false,
+        DeclaringType = typeof (LauncherSavedSession),
+        Converter = (JsonConverter<long>) null,
+        Getter = (Func<object, long>) (obj => ((LauncherSavedSession) obj).Expires),
+        Setter = (Action<object, long>) ((obj, value) => throw new InvalidOperationException("Setting init-only properties is not supported in source generation mode.")),
+        IgnoreCondition = new JsonIgnoreCondition?(),
+        HasJsonInclude = false,
+        IsExtensionData = false,
+        NumberHandling = new JsonNumberHandling?(),
+        PropertyName = "Expires",
+        JsonPropertyName = (string) null,
+        AttributeProviderFactory = new Func<ICustomAttributeProvider>(() => (ICustomAttributeProvider) typeof (LauncherSavedSession).GetProperty("Expires", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public, (Binder) null, typeof (long), Array.Empty<Type>(), (ParameterModifier[]) null))
+      };
       JsonPropertyInfoValues<long> jsonPropertyInfoValues4 = jsonPropertyInfoValues3;
       jsonPropertyInfoArray[index2] = JsonMetadataServices.CreatePropertyInfo<long>(options, jsonPropertyInfoValues4);
       int index3 = 2;
-      JsonPropertyInfoValues<string> jsonPropertyInfoValues5 = new JsonPropertyInfoValues<string>();
-      jsonPropertyInfoValues5.IsProperty = true;
-      jsonPropertyInfoValues5.IsPublic = true;
-      jsonPropertyInfoValues5.IsVirtual = false;
-      jsonPropertyInfoValues5.DeclaringType = typeof (LauncherSavedSession);
-      jsonPropertyInfoValues5.Converter = (JsonConverter<string>) null;
-      jsonPropertyInfoValues5.Getter = (Func<object, string>) (obj => ((LauncherSavedSession) obj).RefreshToken);
-      jsonPropertyInfoValues5.Setter = (Action<object, string>) ((obj, value) => throw new InvalidOperationException("Setting init-only properties is not supported in source generation mode."));
-      jsonPropertyInfoValues5.IgnoreCondition = new JsonIgnoreCondition?();
-      jsonPropertyInfoValues5.HasJsonInclude = false;
-      jsonPropertyInfoValues5.IsExtensionData = false;
-      jsonPropertyInfoValues5.NumberHandling = new JsonNumberHandling?();
-      jsonPropertyInfoValues5.PropertyName = "RefreshToken";
-      jsonPropertyInfoValues5.JsonPropertyName = (string) null;
-      jsonPropertyInfoValues5.AttributeProviderFactory = new Func<ICustomAttributeProvider>(() => (ICustomAttributeProvider) typeof (LauncherSavedSession).GetProperty("RefreshToken", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public, (Binder) null, typeof (string), Array.Empty<Type>(), (ParameterModifier[]) null));
+      JsonPropertyInfoValues<string> jsonPropertyInfoValues5 = new JsonPropertyInfoValues<string>()
+      {
+        IsProperty = true,
+        IsPublic = true,
+        IsVirtual = false,
+        DeclaringType = typeof (LauncherSavedSession),
+        Converter = (JsonConverter<string>) null,
+        Getter = (Func<object, string>) (obj => ((LauncherSavedSession) obj).RefreshToken),
+        Setter = (Action<object, string>) ((obj, value) => throw new InvalidOperationException("Setting init-only properties is not supported in source generation mode.")),
+        IgnoreCondition = new JsonIgnoreCondition?(),
+        HasJsonInclude = false,
+        IsExtensionData = false,
+        NumberHandling = new JsonNumberHandling?(),
+        PropertyName = "RefreshToken",
+        JsonPropertyName = (string) null,
+        AttributeProviderFactory = new Func<ICustomAttributeProvider>(() => (ICustomAttributeProvider) typeof (LauncherSavedSession).GetProperty("RefreshToken", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public, (Binder) null, typeof (string), Array.Empty<Type>(), (ParameterModifier[]) null))
+      };
       JsonPropertyInfoValues<string> jsonPropertyInfoValues6 = jsonPropertyInfoValues5;
       jsonPropertyInfoArray[index3] = JsonMetadataServices.CreatePropertyInfo<string>(options, jsonPropertyInfoValues6);
       int index4 = 3;
-      JsonPropertyInfoValues<bool> jsonPropertyInfoValues7 = new JsonPropertyInfoValues<bool>();
-      jsonPropertyInfoValues7.IsProperty = true;
-      jsonPropertyInfoValues7.IsPublic = true;
-      jsonPropertyInfoValues7.IsVirtual = false;
-      jsonPropertyInfoValues7.DeclaringType = typeof (LauncherSavedSession);
-      jsonPropertyInfoValues7.Converter = (JsonConverter<bool>) null;
-      jsonPropertyInfoValues7.Getter = (Func<object, bool>) (obj => ((LauncherSavedSession) obj).RevocationPending);
-      jsonPropertyInfoValues7.Setter = (Action<object, bool>) ((obj, value) => throw new InvalidOperationException("Setting init-only properties is not supported in source generation mode."));
-      jsonPropertyInfoValues7.IgnoreCondition = new JsonIgnoreCondition?();
-      jsonPropertyInfoValues7.HasJsonInclude = false;
-      jsonPropertyInfoValues7.IsExtensionData = false;
-      jsonPropertyInfoValues7.NumberHandling = new JsonNumberHandling?();
-      jsonPropertyInfoValues7.PropertyName = "RevocationPending";
-      jsonPropertyInfoValues7.JsonPropertyName = (string) null;
-      jsonPropertyInfoValues7.AttributeProviderFactory = new Func<ICustomAttributeProvider>(() => (ICustomAttributeProvider) typeof (LauncherSavedSession).GetProperty("RevocationPending", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public, (Binder) null, typeof (bool), Array.Empty<Type>(), (ParameterModifier[]) null));
+      JsonPropertyInfoValues<bool> jsonPropertyInfoValues7 = new JsonPropertyInfoValues<bool>()
+      {
+        IsProperty = true,
+        IsPublic = true,
+        IsVirtual = false,
+        DeclaringType = typeof (LauncherSavedSession),
+        Converter = (JsonConverter<bool>) null,
+        Getter = (Func<object, bool>) (obj => ((LauncherSavedSession) obj).RevocationPending),
+        Setter = (Action<object, bool>) ((obj, value) => throw new InvalidOperationException("Setting init-only properties is not supported in source generation mode.")),
+        IgnoreCondition = new JsonIgnoreCondition?(),
+        HasJsonInclude = false,
+        IsExtensionData = false,
+        NumberHandling = new JsonNumberHandling?(),
+        PropertyName = "RevocationPending",
+        JsonPropertyName = (string) null,
+        AttributeProviderFactory = new Func<ICustomAttributeProvider>(() => (ICustomAttributeProvider) typeof (LauncherSavedSession).GetProperty("RevocationPending", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public, (Binder) null, typeof (bool), Array.Empty<Type>(), (ParameterModifier[]) null))
+      };
       JsonPropertyInfoValues<bool> jsonPropertyInfoValues8 = jsonPropertyInfoValues7;
       jsonPropertyInfoArray[index4] = JsonMetadataServices.CreatePropertyInfo<bool>(options, jsonPropertyInfoValues8);
       return jsonPropertyInfoArray;
