@@ -1,7 +1,32 @@
 using System.Net;
+using System.Net.Sockets;
 using Fenvator.Launcher;
 
 namespace Fenvator.Launcher.Tests;
+
+[Collection("stand-ins")]
+public sealed class ServerStatusTests(StandInFixture fixture)
+{
+    [Fact]
+    public async Task StatusComesFromTheGameServerAndIsNullWhenItDoesNotAnswer()
+    {
+        var server = fixture.StandIn.GameServer;
+        using (var player = new UdpClient())
+        {
+            player.Connect(ConnectionAddress.Endpoints[ServerProfile.Test]);
+            await player.SendAsync("connect Status_Probe"u8.ToArray());
+            await player.ReceiveAsync();
+        }
+
+        var status = await ServerStatus.QueryAsync(ServerProfile.Test, default);
+
+        Assert.NotEqual(0, server.Players("test"));
+        Assert.Equal((server.Players("test"), server.MaximumPlayers("test")), (status!.Value.Players, status.Value.MaximumPlayers));
+        server.Answering = false;
+        try { Assert.Null(await ServerStatus.QueryAsync(ServerProfile.Test, default)); }
+        finally { server.Answering = true; }
+    }
+}
 
 public sealed class StatusTests : IDisposable
 {
