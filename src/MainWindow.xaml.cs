@@ -1404,12 +1404,258 @@ public partial class MainWindow : Window
         DiagnosticsPage.Visibility = active == DiagnosticsPage ? Visibility.Visible : Visibility.Collapsed;
     }
 
-    private void SignInWithForum(object sender, RoutedEventArgs e) => throw new NotImplementedException();
+    private async void SignInWithForum(object sender, RoutedEventArgs e)
+    {
+        if (app.IsPreview)
+        {
+            // The fictional account may pick Test only when --show-test asked for it.
+            permittedProfiles = app.ShowTest ? [ServerProfile.Live, ServerProfile.Test] : [ServerProfile.Live];
+            PopulateProfilePicker();
+            ShowPreviewRoster();
+            await RefreshStatus();
+            return;
+        }
+        if (accountClient is null || accountRequest is not null) return;
+        var forumName = ForumNameInput.Text.Trim();
+        var password = ForumPasswordInput.Password;
+        if (forumName.Length == 0 || password.Length == 0)
+        {
+            LoginFlowStatus.Text = "Enter your forum name and password.";
+            return;
+        }
+        var staySignedIn = StaySignedInInput.IsChecked == true;
+        using var request = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);
+        accountRequest = request;
+        SetSignInBusy(true);
+        LoginFlowStatus.Text = "Signing in…";
+        try
+        {
+            // The availability check refuses Stay signed in before the password is sent when the
+            // service cannot keep it.
+            await accountClient.CheckAvailableAsync(request.Token, requireStaySignedIn: staySignedIn);
+            var session = await accountClient.SignInAsync(forumName, password, request.Token, staySignedIn);
+            // Cancel or a newer account request replaces accountRequest during the awaits.
+            if (accountRequest != request) return;
+            preferences.RememberedForumName = RememberThisPcInput.IsChecked == true ? forumName : null;
+            SavePreferences();
+            await FinishSignInAsync(session, request);
+        }
+        catch (Exception error) when (IsAccountFailure(error) || error is OperationCanceledException)
+        {
+            if (accountRequest != request) return;
+            // The service's own refusals (no launcher sign-in, no Stay signed in) carry their reason.
+            LoginFlowStatus.Text = SessionRejected(error) ? "The forum name or password is incorrect."
+                : error is InvalidOperationException or InvalidDataException ? error.Message
+                : "Could not reach the FENVATOR account service. Try again.";
+        }
+        finally
+        {
+            if (accountRequest == request)
+            {
+                accountRequest = null;
+                SetSignInBusy(false);
+                UpdatePlayButton();
+            }
+        }
+    }
 
-    private Task FinishSignInAsync(LauncherAccountClient.Session session, CancellationTokenSource request)
-        => throw new NotImplementedException();
+    /// <summary>
+    /// The caller owns request and clears accountRequest. Everything is read before any of it is
+    /// applied, so a failure leaves the window signed out.
+    /// </summary>
+    private async Task FinishSignInAsync(LauncherAccountClient.Session session, CancellationTokenSource request)
+    {
+        // A restored session carries no display name, so it is read from the account.
+        var displayName = session.DisplayName ?? await session.GetDisplayNameAsync(request.Token);
+        var profiles = await session.GetProfilesAsync(request.Token);
+        var playable = await session.GetPlayableProfilesAsync(request.Token);
+        var characters = await session.GetCharactersAsync(profile, request.Token);
+        if (accountRequest != request) return;
+        accountSession = session;
+        permittedProfiles = profiles;
+        playableProfiles = playable;
+        PopulateProfilePicker();
+        SetCharacterRoster(characters, displayName);
+        try
+        {
+            // The Stay signed in record holds only the refresh token, in the exact form that
+            // ReturnToLogin builds when it revokes it.
+            if (session.RefreshToken is { } refreshToken)
+                new LauncherSavedSession("", 0, refreshToken).Save(persistentSignInFile);
+            else
+                session.Capture().Save(savedSessionFile);
+        }
+        catch (Exception error) when (IsAccountFailure(error) || error is CryptographicException)
+        {
+            CharacterStatus.Text = "Signed in, but Windows could not remember the sign-in on this PC.";
+        }
+        accountExpiry.Start();
+        await RefreshStatus();
+    }
 
-    private Task ReloadCharactersAsync(long? selectedId = null) => throw new NotImplementedException();
+    private async Task ReloadCharactersAsync(long? selectedId = null)
+    {
+        if (accountSession is not { } session) return;
+        var target = profile;
+        // A newer reload replaces an older one. A renewal cancelled here is retried by the timer,
+        // because the session still asks for it.
+        accountRequest?.Cancel();
+        using var request = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);
+        accountRequest = request;
+        RefreshCharactersButton.IsEnabled = false;
+        CharacterPicker.IsEnabled = false;
+        RosterRefreshNotice.Visibility = Visibility.Visible;
+        UpdatePlayButton();
+        try
+        {
+            var characters = await session.GetCharactersAsync(target, request.Token);
+            if (accountRequest != request) return;
+            // FinishSignInAsync always shows the account's display name, so it is kept from there.
+            SetCharacterRoster(characters, SignedInName.Text, selectedId);
+        }
+        catch (Exception error) when (IsAccountFailure(error) || error is OperationCanceledException)
+        {
+            if (accountRequest != request) return;
+            if (SessionRejected(error))
+            {
+                ReturnToLogin();
+                LoginFlowStatus.Text = "Your launcher session is no longer authorized. Sign in again.";
+                return;
+            }
+            CharacterStatus.Text = error is InvalidOperationException ? error.Message
+                : "Could not load your " + target.Name + " characters. Use Refresh to try again.";
+        }
+        finally
+        {
+            if (accountRequest == request)
+            {
+                accountRequest = null;
+                RefreshCharactersButton.IsEnabled = true;
+                CharacterPicker.IsEnabled = true;
+                RosterRefreshNotice.Visibility = Visibility.Collapsed;
+                UpdatePlayButton();
+            }
+        }
+    }
 
-    private Task LaunchGameAsync(LauncherCharacter? character = null) => throw new NotImplementedException();
+    private async Task LaunchGameAsync(LauncherCharacter? character = null)
+    {
+        var target = profile;
+        // Captured so TrackGameAsync can tell a later sign-out or switch from this session.
+        var session = accountSession;
+        if (launchRequest is not null || character is not null && session is null) return;
+        var gtaFolder = preferences.GtaFolder ?? "";
+        var gta = GtaInstallation.Check(gtaFolder);
+        var nickname = NicknameInput.Text.Trim();
+        (string Stage, string Notice)? refusal = !gta.Valid ? ("GTA setup", gta.Message)
+            : openMpPath is null ? ("Client setup", "Install the open.mp client or choose it in Settings to connect.")
+            : character is null && nickname.Length == 0 ? ("Nickname", "Type a nickname to connect.")
+            : maintenanceNotices.ContainsKey(target) ? ("Maintenance", MaintenanceRefusal)
+            : null;
+        if (refusal is { } refused)
+        {
+            SetConnectionNotice(refused.Stage, refused.Notice);
+            return;
+        }
+        var client = openMpPath!;
+        if (character is null)
+        {
+            preferences.Nickname = nickname;
+            SavePreferences();
+        }
+        var endpoint = ConnectionAddress.Endpoints[target];
+        // A named server is handed to the client by its name, an IP setting by its address.
+        var host = endpoint.Address == IPAddress.None ? ConnectionAddress.UnresolvedName : endpoint.Address.ToString();
+        var storage = Path.GetDirectoryName(preferencesFile)!;
+        using var request = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);
+        launchRequest = request;
+        SetConnectionControls(false);
+        Show(LaunchingPage);
+        GameRelay? relay = null;
+        var started = false;
+        var failure = "The open.mp client could not be started.";
+        try
+        {
+            if (character is not null && session is not null)
+            {
+                failure = "Another FENVATOR launch is still running. Wait for it to finish.";
+                using var launchLock = GtaInstallation.LockLaunch(storage);
+                failure = "Could not verify the FENVATOR files. Try again.";
+                LaunchDescription.Text = "Checking FENVATOR files…";
+                var catalog = await LauncherMods.LoadAsync(session, target, storage, request.Token);
+                // Progress reaches the page only while Pause shows, so late reports never replace
+                // the next stage's text.
+                PauseLaunchDownloads.Visibility = Visibility.Visible;
+                var mods = await LauncherMods.PrepareAsync(session, target, storage,
+                    catalog?.SelectedFiles(preferences.OptionalMods(target)) ?? [],
+                    new Progress<string>(ShowLaunchProgress), request.Token);
+                PauseLaunchDownloads.Visibility = Visibility.Collapsed;
+                failure = "Could not join FENVATOR as " + character.DisplayName + ". Try again.";
+                LaunchDescription.Text = "Joining FENVATOR…";
+                var direct = await session.TryRequestDirectJoinAsync(target, character.Id, request.Token);
+                if (direct is not null)
+                {
+                    OpenMpClient.Start(client, host, endpoint.Port, direct.Nickname, gtaFolder);
+                    started = activeDirectGame = true;
+                    LaunchDescription.Text = "Waiting for " + character.DisplayName + " to spawn…";
+                    await session.WaitForDirectSpawnAsync(direct, request.Token);
+                }
+                else
+                {
+                    LaunchDescription.Text = "Preparing your FENVATOR copy of GTA…";
+                    // The copy comes before the ticket: a first copy takes longer than a ticket's
+                    // 60-second lifetime.
+                    var (folder, message, _) = await GtaInstallation.PrepareFenvatorGameAsync(
+                        gtaFolder, storage, target, request.Token, mods);
+                    if (folder is null)
+                    {
+                        SetConnectionNotice("GTA setup", message);
+                        return;
+                    }
+                    LaunchDescription.Text = message;
+                    var ticket = await session.RequestJoinAsync(target, character.Id, request.Token);
+                    relay = activeGameRelay = await session.ConnectToGameAsync(target, ticket, folder, request.Token);
+                    OpenMpClient.Start(client, "127.0.0.1", target.Port, character.Name, folder);
+                    started = true;
+                    // TrackGameAsync ends at once while GTA is not running yet, so the launch waits
+                    // for the client to start it.
+                    LaunchDescription.Text = "Waiting for GTA San Andreas to start…";
+                    while (!OpenMpClient.IsGtaRunning() && !relay.Completion.IsCompleted)
+                        await Task.Delay(TimeSpan.FromSeconds(1), request.Token);
+                }
+                SetConnectionNotice("Playing", "Playing as " + character.DisplayName + ".");
+            }
+            else
+            {
+                LaunchDescription.Text = "Starting the open.mp client…";
+                OpenMpClient.Start(client, host, endpoint.Port, nickname, gtaFolder);
+                started = true;
+                SetConnectionNotice("Client started", "The open.mp client is joining " + target.DisplayName + ".");
+            }
+        }
+        catch (Exception error) when (IsModFailure(error))
+        {
+            // Only Pause cancels the launch itself; a closing window leaves the controls alone.
+            if (!lifetime.IsCancellationRequested)
+                SetConnectionNotice("Launch stopped", request.IsCancellationRequested
+                    ? "FENVATOR file download paused. Choose Play to continue." : failure);
+        }
+        finally
+        {
+            launchRequest = null;
+            PauseLaunchDownloads.Visibility = Visibility.Collapsed;
+            if (!started && relay is not null)
+            {
+                relay.Dispose();
+                activeGameRelay = null;
+            }
+            if (!lifetime.IsCancellationRequested)
+            {
+                SetConnectionControls(true);
+                if (LaunchingPage.Visibility == Visibility.Visible) Show(HomePage);
+            }
+        }
+        if (started && character is not null && session is not null && !lifetime.IsCancellationRequested)
+            await TrackGameAsync(relay, session, target, character.Id);
+    }
 }
