@@ -415,7 +415,7 @@ internal sealed class LauncherAccountClient
     {
         return value is { Length: 24 } &&
             value.StartsWith("FENVATOR_", StringComparison.Ordinal) &&
-            value.Skip(4).All(character =>
+            value.Skip("FENVATOR_".Length).All(character =>
                 char.IsAsciiLetterOrDigit(character) || character is '[' or ']');
     }
 
