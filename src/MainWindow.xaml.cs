@@ -1619,7 +1619,11 @@ public partial class MainWindow : Window
                     started = true;
                     // TrackGameAsync ends at once while GTA is not running yet, so the launch waits
                     // for the client to start it.
-                    LaunchDescription.Text = "Waiting for GTA San Andreas to start…";
+                    // Only the supported chat client names the FENVATOR connection; others show the
+                    // relay's local address, which is told here so it is not mistaken for a fault.
+                    LaunchDescription.Text = "Waiting for GTA San Andreas to start…" +
+                        (GtaInstallation.SupportsConnectionLabel(folder) ? ""
+                            : $" GTA will list the server as 127.0.0.1:{target.Port}, the launcher's connection to FENVATOR.");
                     while (!OpenMpClient.IsGtaRunning() && !relay.Completion.IsCompleted)
                         await Task.Delay(TimeSpan.FromSeconds(1), request.Token);
                 }
