@@ -11,8 +11,7 @@ public sealed class GameRelayTests(StandInFixture fixture)
 
     private async Task<(LauncherAccountClient.Session Session, JoinTicket Ticket)> RequestJoinAsync()
     {
-        var session = await new LauncherAccountClient(new Uri("https://ucp.fenvator.example/api/launcher/"),
-            fixture.StandIn.CreateTransport()).SignInAsync("maya", "stand-in-password", default);
+        var session = await fixture.SignInAsync();
         var character = (await session.GetCharactersAsync(ServerProfile.Live, default)).First(c => c.Eligible);
         return (session, await session.RequestJoinAsync(ServerProfile.Live, character.Id, default));
     }

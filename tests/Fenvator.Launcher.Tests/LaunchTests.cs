@@ -6,14 +6,10 @@ namespace Fenvator.Launcher.Tests;
 [Collection("stand-ins")]
 public sealed class LaunchTests(StandInFixture fixture)
 {
-    private async Task<LauncherAccountClient.Session> SignInAsync() =>
-        await new LauncherAccountClient(new Uri("https://ucp.fenvator.example/api/launcher/"), fixture.StandIn.CreateTransport())
-            .SignInAsync("maya", "stand-in-password", default);
-
     [Fact]
     public async Task DirectPlayWaitsUntilTheDisposableNicknameSpawns()
     {
-        var session = await SignInAsync();
+        var session = await fixture.SignInAsync();
         var direct = await session.TryRequestDirectJoinAsync(ServerProfile.Live, 101, default);
         Assert.NotNull(direct);
         Assert.StartsWith("FENVATOR_", direct.Nickname);
@@ -39,7 +35,7 @@ public sealed class LaunchTests(StandInFixture fixture)
     [InlineData("live", 101)]
     public async Task WithoutDirectPlayTheTicketPathIsTaken(string key, long characterId)
     {
-        var session = await SignInAsync();
+        var session = await fixture.SignInAsync();
         var target = key == "test" ? ServerProfile.Test : ServerProfile.Live;
         // Live is refused direct play only by switching it off; Test never takes it.
         fixture.StandIn.Accounts.DirectPlay = key == "test";

@@ -15,14 +15,10 @@ public sealed class ModsTests(StandInFixture fixture) : IDisposable
         Directory.Delete(storage, true);
     }
 
-    private async Task<LauncherAccountClient.Session> SignInAsync() =>
-        await new LauncherAccountClient(new Uri("https://ucp.fenvator.example/api/launcher/"), fixture.StandIn.CreateTransport())
-            .SignInAsync("maya", "stand-in-password", default);
-
     [Fact]
     public async Task SignedCatalogIsCachedAndTheSelectedFilesAreDownloadedAndVerified()
     {
-        var session = await SignInAsync();
+        var session = await fixture.SignInAsync();
         var preferences = new LauncherPreferences();
         preferences.OptionalMods(ServerProfile.Live).Add("night-lighting");
 
@@ -42,7 +38,7 @@ public sealed class ModsTests(StandInFixture fixture) : IDisposable
     [InlineData("older revision")]
     public async Task RefusedCatalogLeavesTheCachedOne(string fault)
     {
-        var session = await SignInAsync();
+        var session = await fixture.SignInAsync();
         var revision = Mods.Revision("live");
         await LauncherMods.LoadAsync(session, ServerProfile.Live, storage, default);
         var cached = File.ReadAllText(CachedCatalog);
@@ -59,7 +55,7 @@ public sealed class ModsTests(StandInFixture fixture) : IDisposable
     [Fact]
     public async Task TamperedAssetIsRefusedAndNotCached()
     {
-        var session = await SignInAsync();
+        var session = await fixture.SignInAsync();
         var catalog = await LauncherMods.LoadAsync(session, ServerProfile.Live, storage, default);
         Mods.TamperAssets = true;
 
@@ -73,7 +69,7 @@ public sealed class ModsTests(StandInFixture fixture) : IDisposable
     [InlineData(false)]
     public async Task ServerErrorFallsBackToTheCachedUnexpiredCatalogOnly(bool cached)
     {
-        var session = await SignInAsync();
+        var session = await fixture.SignInAsync();
         var first = cached ? await LauncherMods.LoadAsync(session, ServerProfile.Live, storage, default) : null;
         Mods.FailCatalog = true;
 

@@ -5,14 +5,12 @@ namespace Fenvator.Launcher.Tests;
 [Collection("stand-ins")]
 public sealed class SignInTests(StandInFixture fixture)
 {
-    private static readonly Uri Api = new("https://ucp.fenvator.example/api/launcher/");
-
-    private LauncherAccountClient Client() => new(Api, fixture.StandIn.CreateTransport());
+    internal static readonly Uri Api = new("https://ucp.fenvator.example/api/launcher/");
 
     [Fact]
     public async Task SignInGivesDisplayNameProfilesAndTheProfilesCharacters()
     {
-        var client = Client();
+        var client = fixture.Client();
         await client.CheckAvailableAsync(default);
         var session = await client.SignInAsync("maya", "stand-in-password", default);
         // A remembered session comes back without its display name, so the window reads it.
@@ -33,14 +31,14 @@ public sealed class SignInTests(StandInFixture fixture)
     public async Task WrongPasswordIsRejected()
     {
         var error = await Assert.ThrowsAsync<HttpRequestException>(
-            () => Client().SignInAsync("maya", "wrong-password", default));
+            () => fixture.Client().SignInAsync("maya", "wrong-password", default));
         Assert.Equal(HttpStatusCode.Unauthorized, error.StatusCode);
     }
 
     [Fact]
     public async Task StaySignedInRenewsUntilRevoked()
     {
-        var client = Client();
+        var client = fixture.Client();
         await client.CheckAvailableAsync(default, requireStaySignedIn: true);
         var session = await client.SignInAsync("maya", "stand-in-password", default, staySignedIn: true);
         var refreshToken = session.RefreshToken!;
@@ -57,7 +55,7 @@ public sealed class SignInTests(StandInFixture fixture)
     [Fact]
     public async Task ProfileInMaintenanceGivesItsMessage()
     {
-        var session = await Client().SignInAsync("maya", "stand-in-password", default);
+        var session = await fixture.SignInAsync();
         fixture.StandIn.Accounts.SetMaintenance("live", true, "Back at noon.");
         try
         {

@@ -8,6 +8,11 @@ public sealed class StandInFixture : IAsyncLifetime
     public async Task InitializeAsync() => StandIn = await Fenvator.StandIn.StandIn.StartAsync(new());
 
     public async Task DisposeAsync() => await StandIn.DisposeAsync();
+
+    /// <summary>The account client as the launcher makes it, reaching the stand-in by its transport.</summary>
+    internal LauncherAccountClient Client() => new(SignInTests.Api, StandIn.CreateTransport());
+
+    internal Task<LauncherAccountClient.Session> SignInAsync() => Client().SignInAsync("maya", "stand-in-password", default);
 }
 
 [CollectionDefinition("stand-ins")]
