@@ -1574,6 +1574,7 @@ public partial class MainWindow : Window
         GameRelay? relay = null;
         var started = false;
         var failure = "The open.mp client could not be started.";
+        var pausedNotice = "FENVATOR file download paused. Choose Play to continue.";
         try
         {
             if (character is not null && session is not null)
@@ -1590,6 +1591,8 @@ public partial class MainWindow : Window
                     catalog?.SelectedFiles(preferences.OptionalMods(target)) ?? [],
                     new Progress<string>(ShowLaunchProgress), request.Token);
                 PauseLaunchDownloads.Visibility = Visibility.Collapsed;
+                // Pause shows again for the waits for the game, which end on their own only when it arrives.
+                pausedNotice = "The launch was stopped. Choose Play to start again.";
                 failure = "Could not join FENVATOR as " + character.DisplayName + ". Try again.";
                 LaunchDescription.Text = "Joining FENVATOR…";
                 var direct = await session.TryRequestDirectJoinAsync(target, character.Id, request.Token);
@@ -1598,6 +1601,7 @@ public partial class MainWindow : Window
                     OpenMpClient.Start(client, host, endpoint.Port, direct.Nickname, gtaFolder);
                     started = activeDirectGame = true;
                     LaunchDescription.Text = "Waiting for " + character.DisplayName + " to spawn…";
+                    PauseLaunchDownloads.Visibility = Visibility.Visible;
                     await session.WaitForDirectSpawnAsync(direct, request.Token);
                 }
                 else
@@ -1624,6 +1628,7 @@ public partial class MainWindow : Window
                     LaunchDescription.Text = "Waiting for GTA San Andreas to start…" +
                         (GtaInstallation.SupportsConnectionLabel(folder) ? ""
                             : $" GTA will list the server as 127.0.0.1:{target.Port}, the launcher's connection to FENVATOR.");
+                    PauseLaunchDownloads.Visibility = Visibility.Visible;
                     while (!OpenMpClient.IsGtaRunning() && !relay.Completion.IsCompleted)
                         await Task.Delay(TimeSpan.FromSeconds(1), request.Token);
                 }
@@ -1641,8 +1646,7 @@ public partial class MainWindow : Window
         {
             // Only Pause cancels the launch itself; a closing window leaves the controls alone.
             if (!lifetime.IsCancellationRequested)
-                SetConnectionNotice("Launch stopped", request.IsCancellationRequested
-                    ? "FENVATOR file download paused. Choose Play to continue." : failure);
+                SetConnectionNotice("Launch stopped", request.IsCancellationRequested ? pausedNotice : failure);
         }
         finally
         {

@@ -47,7 +47,7 @@ internal sealed class LauncherModOption(LauncherMod mod, bool enabled)
 {
   private bool enabled = enabled;
 
-  internal LauncherMod Mod { get; } = mod;
+  public LauncherMod Mod { get; } = mod;
 
   public string Name => Mod.Name;
   public string Description => Mod.Description;

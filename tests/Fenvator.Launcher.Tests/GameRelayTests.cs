@@ -53,8 +53,6 @@ public sealed class GameRelayTests(StandInFixture fixture)
         var refusal = await Assert.ThrowsAsync<WebSocketException>(
             () => session.ConnectToGameAsync(ServerProfile.Live, ticket, "", default));
 
-        // Win32Exception is among the window's account failures.
-        Assert.IsAssignableFrom<System.ComponentModel.Win32Exception>(refusal);
         Assert.Contains("401", refusal.Message);
         AssertPortFree();
     }
