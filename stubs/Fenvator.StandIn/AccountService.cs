@@ -219,7 +219,7 @@ public sealed class AccountService
         }
         using var socket = await context.WebSockets.AcceptWebSocketAsync(PlayProtocol.SubProtocol);
         using var udp = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-        udp.Connect(gameAddress, ticket.Profile == "test" ? 7778 : 7777);
+        udp.Connect(gameAddress, GameServer.Ports[ticket.Profile]);
         using var ended = CancellationTokenSource.CreateLinkedTokenSource(context.RequestAborted);
         var answers = Task.Run(async () =>
         {

@@ -10,6 +10,9 @@ namespace Fenvator.StandIn;
 
 public sealed class GameServer : IDisposable
 {
+    /// <summary>Each profile's game port.</summary>
+    internal static readonly Dictionary<string, int> Ports = new() { ["live"] = 7777, ["test"] = 7778 };
+
     private readonly AccountService accounts;
     private readonly CancellationTokenSource stopping = new();
     private readonly List<Socket> sockets = [];
@@ -18,7 +21,7 @@ public sealed class GameServer : IDisposable
     internal GameServer(IPAddress address, AccountService accounts)
     {
         this.accounts = accounts;
-        foreach (var (profile, port) in new[] { ("live", 7777), ("test", 7778) })
+        foreach (var (profile, port) in Ports)
         {
             var socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
             socket.Bind(new IPEndPoint(address, port));

@@ -28,7 +28,7 @@ internal static class Program
         Console.WriteLine($"Account service  https://127.0.0.1:{standIn.HttpsPort}/api/launcher/  (any host name, e.g. {StandIn.HostNames[0]})");
         Console.WriteLine($"Update feed      https://127.0.0.1:{standIn.HttpsPort}/launcher/  (e.g. {StandIn.HostNames[1]})"
             + (Option("--publish") is null ? ", nothing published" : $", {Option("--publish")} published"));
-        Console.WriteLine($"Game servers     live {server}:7777, test {server}:7778 (UDP)");
+        Console.WriteLine($"Game servers     live {server}:{GameServer.Ports["live"]}, test {server}:{GameServer.Ports["test"]} (UDP)");
         Console.WriteLine($"Certificate      {certificate} (trust it, and map the host names to 127.0.0.1, for a launcher to connect)");
         Console.WriteLine("Press Ctrl+C to stop.");
         var stop = new TaskCompletionSource();
