@@ -138,9 +138,7 @@ internal static class LauncherUpdater
         try
         {
             // The package is checked again, as another process may have changed the folder since.
-            var release = LauncherRelease.Verify(
-                await File.ReadAllBytesAsync(Path.Combine(folder, LauncherRelease.PointerName)).ConfigureAwait(false),
-                DateTimeOffset.UtcNow, allowExpired: true);
+            var release = await ReadSavedReleaseAsync(folder, default).ConfigureAwait(false);
             var package = Path.Combine(folder, release.PackageName);
             release.CheckPackage(package);
             // Files of the process that just exited may stay locked for a moment.
@@ -177,9 +175,7 @@ internal static class LauncherUpdater
                 Path.GetFullPath(UpdateFolder), StringComparison.OrdinalIgnoreCase)) return;
         try
         {
-            var manifest = await File.ReadAllBytesAsync(Path.Combine(UpdateFolder, LauncherRelease.PointerName), token)
-                .ConfigureAwait(false);
-            Record(LauncherRelease.Verify(manifest, DateTimeOffset.UtcNow, allowExpired: true), applied);
+            Record(await ReadSavedReleaseAsync(UpdateFolder, token).ConfigureAwait(false), applied);
         }
         catch (Exception exception) when (IsFailure(exception, default))
         {
@@ -197,6 +193,12 @@ internal static class LauncherUpdater
             // Left for the next update, which empties the folder first.
         }
     }
+
+    /// <summary>The release.json that CheckAsync saved in the update folder, verified again.</summary>
+    private static async Task<LauncherRelease> ReadSavedReleaseAsync(string folder, CancellationToken token)
+        => LauncherRelease.Verify(
+            await File.ReadAllBytesAsync(Path.Combine(folder, LauncherRelease.PointerName), token).ConfigureAwait(false),
+            DateTimeOffset.UtcNow, allowExpired: true);
 
     /// <summary>
     /// Applied and Failed are the last revisions that were installed or refused. Required is the
