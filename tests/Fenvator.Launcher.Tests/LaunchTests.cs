@@ -19,17 +19,18 @@ public sealed class LaunchTests(StandInFixture fixture)
         // The test plays the client's part: it joins the server the launch hands the client.
         using var client = new UdpClient();
         client.Connect(ConnectionAddress.Endpoints[ServerProfile.Live]);
-        foreach (var step in new[] { "connect ", "spawn " })
+        async Task StepAsync(string step)
         {
             await client.SendAsync(Encoding.ASCII.GetBytes(step + direct.Nickname), timeout.Token);
             // The server echoes each datagram once it has taken it.
             await client.ReceiveAsync(timeout.Token);
-            if (step == "spawn ") break;
-            // Past one two-second poll, a wait that ended on "pending" or "claimed" would be over.
-            await Task.Delay(TimeSpan.FromSeconds(2.5), timeout.Token);
-            Assert.False(spawn.IsCompleted);
         }
 
+        await StepAsync("connect ");
+        // Past one two-second poll, a wait that ended on "pending" or "claimed" would be over.
+        await Task.Delay(TimeSpan.FromSeconds(2.5), timeout.Token);
+        Assert.False(spawn.IsCompleted);
+        await StepAsync("spawn ");
         await spawn;
     }
 
