@@ -82,8 +82,9 @@ static class GtaInstallation
 
     internal static async Task<(string? Directory, string Message, string? DemoPath)> PrepareFenvatorGameAsync(
         string original, string storage, ServerProfile profile, CancellationToken cancellationToken,
-        VerifiedModFile[] mods = null!)
+        VerifiedModFile[]? mods = null)
     {
+        mods ??= [];
         IPAddress connectionAddress = ConnectionAddress.Endpoints[profile].Address;
         // Resolution starts before the copy so both run at once. The prepared copy is dropped when
         // the address is not trusted.
