@@ -45,10 +45,10 @@ internal static class LauncherMods
         }
 
         var fresh = Verify(envelope, profile, DateTimeOffset.UtcNow);
-        LauncherMods.RequireOrdinaryPath(folder);
+        RequireOrdinaryPath(folder);
         Directory.CreateDirectory(folder);
         var path = Path.Combine(folder, "catalog.lock");
-        LauncherMods.RequireOrdinaryPath(path);
+        RequireOrdinaryPath(path);
         // Held with FileShare.None until the method returns, so concurrent loads for the same
         // profile cannot interleave the compare-and-write below.
         using var guard = new FileStream(path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
@@ -122,7 +122,7 @@ internal static class LauncherMods
     {
         if (files.Length == 0) return [];
         var folder = Path.Combine(ProfileFolder(storage, profile), "assets");
-        LauncherMods.RequireOrdinaryPath(folder);
+        RequireOrdinaryPath(folder);
         Directory.CreateDirectory(folder);
         var verified = new List<VerifiedModFile>(files.Length);
         var waiting = new List<LauncherModFile>();
@@ -131,7 +131,7 @@ internal static class LauncherMods
         {
             token.ThrowIfCancellationRequested();
             var cached = Path.Combine(folder, file.Sha256);
-            LauncherMods.RequireOrdinaryPath(cached);
+            RequireOrdinaryPath(cached);
             progress.Report($"Checking FENVATOR files · {++current} of {files.Length}");
             if (!await MatchesAsync(cached, file, token).ConfigureAwait(false)) waiting.Add(file);
             // Every entry is returned. Those still waiting are filled in below, and any download
@@ -139,7 +139,7 @@ internal static class LauncherMods
             verified.Add(new(file, cached));
         }
         // Entries sharing a digest share one cache file, so each is downloaded once.
-        var downloads = waiting.DistinctBy(id => id.Sha256).ToArray();
+        var downloads = waiting.DistinctBy(file => file.Sha256).ToArray();
         string size = DescribeSize(downloads.Sum(static file => file.Bytes));
         for (int index = 0; index < downloads.Length; index++)
         {
@@ -160,7 +160,7 @@ internal static class LauncherMods
                     output.Flush(true);
                 }
                 if (!await MatchesAsync(staged, file, token).ConfigureAwait(false)) throw new InvalidDataException("A FENVATOR mod download did not match its signed SHA-256 digest.");
-                LauncherMods.RequireOrdinaryPath(cached);
+                RequireOrdinaryPath(cached);
                 File.Move(staged, cached, true);
             }
             finally { File.Delete(staged); }
@@ -186,7 +186,7 @@ internal static class LauncherMods
     private static (ReleaseEnvelope Envelope, LauncherModCatalog Catalog)? ReadCached(string folder, ServerProfile profile)
     {
         var path = Path.Combine(folder, CatalogName);
-        LauncherMods.RequireOrdinaryPath(path);
+        RequireOrdinaryPath(path);
         if (!File.Exists(path)) return null;
         using var stream = File.OpenRead(path);
         if (stream.Length > MaximumCatalogBytes) throw new InvalidDataException("The cached mod catalog is too large.");
@@ -225,7 +225,7 @@ internal static class LauncherMods
         {
             try
             {
-                if (((File.GetAttributes(item) & FileAttributes.ReparsePoint) != 0))
+                if ((File.GetAttributes(item) & FileAttributes.ReparsePoint) != 0)
                     throw new IOException("FENVATOR mods require ordinary local files and folders.");
             }
             catch (FileNotFoundException) { }
