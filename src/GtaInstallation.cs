@@ -1,4 +1,5 @@
 using System;
+using System.Buffers.Binary;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -6,6 +7,7 @@ using System.Net;
 using System.Reflection;
 using System.Reflection.PortableExecutable;
 using System.Security.Cryptography;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Media;
@@ -197,7 +199,7 @@ static class GtaInstallation
     }
 
     static string GameFingerprint(string identity) =>
-        Convert.ToHexString(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(identity)))[..24];
+        Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(identity)))[..24];
 
     static void SyncPrivateMods(
         string original, string target, ServerProfile profile, VerifiedModFile[] mods, CancellationToken token)
@@ -298,7 +300,7 @@ static class GtaInstallation
 
     static void WritePrivateModPaths(string target, IEnumerable<string> paths)
     {
-        using MemoryStream content = new(System.Text.Encoding.UTF8.GetBytes(
+        using MemoryStream content = new(Encoding.UTF8.GetBytes(
             string.Join('\n', paths.Order(StringComparer.Ordinal))));
         WritePrivateAsset(target, ModPathsFile, content, true);
     }
@@ -316,7 +318,7 @@ static class GtaInstallation
         {
             byte[] header = new byte[8];
             current.ReadExactly(header);
-            int entries = System.Buffers.Binary.BinaryPrimitives.ReadInt32LittleEndian(header.AsSpan(4));
+            int entries = BinaryPrimitives.ReadInt32LittleEndian(header.AsSpan(4));
             const int entrySize = 32;
             // At most 32,768 entries of 32 bytes limit the directory read to 1 MiB.
             if (!header.AsSpan(0, 4).SequenceEqual("VER2"u8) || entries is < 1 or > 32768)
@@ -330,7 +332,7 @@ static class GtaInstallation
             foreach ((string fileName, string textureName) in VehicleLiveries)
             {
                 token.ThrowIfCancellationRequested();
-                byte[] name = System.Text.Encoding.ASCII.GetBytes(fileName);
+                byte[] name = Encoding.ASCII.GetBytes(fileName);
                 long offset = -1;
                 for (int index = 0; index < directory.Length; index += entrySize)
                 {
@@ -339,11 +341,11 @@ static class GtaInstallation
                     // Each directory entry holds the sector offset at byte 0, the size in sectors
                     // at 4 and a NUL-terminated name at 8. Only a 17-sector slot is accepted, and
                     // a second entry with the same name is rejected.
-                    if (offset >= 0 || System.Buffers.Binary.BinaryPrimitives.ReadUInt16LittleEndian(entry[4..]) != 17)
+                    if (offset >= 0 || BinaryPrimitives.ReadUInt16LittleEndian(entry[4..]) != 17)
                         throw new InvalidDataException("The GTA vehicle paint job slot is unsupported.");
                     // Offsets count 2048-byte sectors, and 17 sectors make the 34,816-byte record
                     // read below.
-                    offset = (long)System.Buffers.Binary.BinaryPrimitives.ReadUInt32LittleEndian(entry) * 2048;
+                    offset = (long)BinaryPrimitives.ReadUInt32LittleEndian(entry) * 2048;
                 }
                 // The record must start after the 8-byte header and the directory, end inside the
                 // file, and not overlap another livery's record. A name that was not found leaves
@@ -361,7 +363,7 @@ static class GtaInstallation
                     if (dictionary.Length != 32936 || !Convert.ToHexString(SHA256.HashData(dictionary))
                             .Equals(mod.File.Sha256, StringComparison.OrdinalIgnoreCase))
                         throw new InvalidDataException("A FENVATOR vehicle paint job did not match its signed file.");
-                    byte[] textureBytes = System.Text.Encoding.ASCII.GetBytes(textureName);
+                    byte[] textureBytes = Encoding.ASCII.GetBytes(textureName);
                     // textureData is a span inside record, so copying the signed texture into it
                     // patches the archive record in place.
                     Span<byte> textureData = ReadDxt1Texture(record.AsSpan(0, 32936), textureBytes, 256, 256);
@@ -467,11 +469,11 @@ static class GtaInstallation
             // 80 and 82, and the data size at 88. DXT1 uses half a byte per pixel, so 256x256
             // needs 32,768 bytes, and the record must end right after them. A matching name with
             // any other layout ends the search with an exception.
-            if (System.Buffers.Binary.BinaryPrimitives.ReadInt32LittleEndian(texture) != 9
+            if (BinaryPrimitives.ReadInt32LittleEndian(texture) != 9
                 || !texture.Slice(76, 4).SequenceEqual("DXT1"u8)
-                || System.Buffers.Binary.BinaryPrimitives.ReadUInt16LittleEndian(texture[80..]) != width
-                || System.Buffers.Binary.BinaryPrimitives.ReadUInt16LittleEndian(texture[82..]) != height
-                || texture[85] != 1 || System.Buffers.Binary.BinaryPrimitives.ReadInt32LittleEndian(texture[88..]) != expected
+                || BinaryPrimitives.ReadUInt16LittleEndian(texture[80..]) != width
+                || BinaryPrimitives.ReadUInt16LittleEndian(texture[82..]) != height
+                || texture[85] != 1 || BinaryPrimitives.ReadInt32LittleEndian(texture[88..]) != expected
                 || texture.Length != 92 + expected) break;
             return texture[92..];
         }
@@ -482,10 +484,10 @@ static class GtaInstallation
     {
         Span<byte> header = bytes[offset..];
         if (header.Length < 12) throw new InvalidDataException("Incomplete GTA texture chunk.");
-        type = System.Buffers.Binary.BinaryPrimitives.ReadUInt32LittleEndian(header);
+        type = BinaryPrimitives.ReadUInt32LittleEndian(header);
         // Each chunk starts with a 12-byte header: type, payload length and a field not read here.
         // The length must fit in what remains.
-        int length = System.Buffers.Binary.BinaryPrimitives.ReadInt32LittleEndian(header[4..]);
+        int length = BinaryPrimitives.ReadInt32LittleEndian(header[4..]);
         if (length < 0 || length > header.Length - 12)
             throw new InvalidDataException("Invalid GTA texture chunk size.");
         offset += 12 + length;
@@ -625,10 +627,10 @@ static class GtaInstallation
         {
             // CreateNew with FileShare.None keeps the temporary file private. Durable writes are
             // flushed to disk before the rename.
-            using (FileStream private_temporary = new(temporary, FileMode.CreateNew, FileAccess.Write, FileShare.None))
+            using (FileStream temporaryFile = new(temporary, FileMode.CreateNew, FileAccess.Write, FileShare.None))
             {
-                content.CopyTo(private_temporary);
-                if (durable) private_temporary.Flush(true);
+                content.CopyTo(temporaryFile);
+                if (durable) temporaryFile.Flush(true);
             }
             // The rename replaces the destination in one step. After a successful move,
             // File.Delete in finally finds nothing and does not throw.
