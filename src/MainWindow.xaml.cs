@@ -168,7 +168,7 @@ public partial class MainWindow : Window
                 showHome: false);
             return;
         }
-        if (launchRequest is not null || OpenMpClient.IsGtaRunning())
+        if (OpenMpClient.IsGtaRunning())
         {
             SetUpdateStatus("Close GTA before installing a launcher update.", showHome: false);
             return;
@@ -1113,11 +1113,10 @@ public partial class MainWindow : Window
     {
         try
         {
-            var startInfo = new ProcessStartInfo(DevblogAddress)
+            using var _ = Process.Start(new ProcessStartInfo(DevblogAddress)
             {
                 UseShellExecute = true,
-            };
-            using var _ = Process.Start(startInfo);
+            });
         }
         catch (System.ComponentModel.Win32Exception)
         {
@@ -1282,7 +1281,7 @@ public partial class MainWindow : Window
     private static bool IsModFailure(Exception error)
     {
         return IsAccountFailure(error) || error is OperationCanceledException or
-            System.Security.Cryptography.CryptographicException or FormatException;
+            CryptographicException or FormatException;
     }
 
     private void PauseModDownloads(object sender, RoutedEventArgs e)
