@@ -3,7 +3,6 @@ using System.CodeDom.Compiler;
 using System.Collections.Generic;
 using System.Reflection;
 using System.Runtime.CompilerServices;
-using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Text.Json.Serialization.Metadata;
@@ -25,12 +24,12 @@ namespace Fenvator.Launcher
 
     private static JsonSerializerOptions s_defaultOptions { get; } = new JsonSerializerOptions();
 
-    public static PreferencesJsonContext Default { get; } = new PreferencesJsonContext(new JsonSerializerOptions((JsonSerializerOptions) PreferencesJsonContext.s_defaultOptions));
+    public static PreferencesJsonContext Default { get; } = new PreferencesJsonContext(new JsonSerializerOptions(PreferencesJsonContext.s_defaultOptions));
 
     protected override JsonSerializerOptions GeneratedSerializerOptions { get; } = PreferencesJsonContext.s_defaultOptions;
 
     public PreferencesJsonContext()
-      : base((JsonSerializerOptions) null)
+      : base(null)
     {
     }
 
@@ -51,7 +50,7 @@ namespace Fenvator.Launcher
       {
         jsonTypeInfo = JsonMetadataServices.CreateValueInfo<bool>(options, JsonMetadataServices.BooleanConverter);
       }
-      jsonTypeInfo.OriginatingResolver = (IJsonTypeInfoResolver) this;
+      jsonTypeInfo.OriginatingResolver = this;
       return jsonTypeInfo;
     }
 
@@ -70,12 +69,12 @@ namespace Fenvator.Launcher
       {
         jsonTypeInfo = JsonMetadataServices.CreateISetInfo<HashSet<string>, string>(options, new JsonCollectionInfoValues<HashSet<string>>()
         {
-          ObjectCreator = (Func<HashSet<string>>) (() => new HashSet<string>()),
+          ObjectCreator = () => new HashSet<string>(),
           SerializeHandler = new Action<Utf8JsonWriter, HashSet<string>>(this.HashSetStringSerializeHandler)
         });
         jsonTypeInfo.NumberHandling = new JsonNumberHandling?();
       }
-      jsonTypeInfo.OriginatingResolver = (IJsonTypeInfoResolver) this;
+      jsonTypeInfo.OriginatingResolver = this;
       return jsonTypeInfo;
     }
 
@@ -110,162 +109,148 @@ namespace Fenvator.Launcher
       {
         jsonTypeInfo = JsonMetadataServices.CreateObjectInfo<LauncherPreferences>(options, new JsonObjectInfoValues<LauncherPreferences>()
         {
-          ObjectCreator = (Func<LauncherPreferences>) (() => new LauncherPreferences()),
-          PropertyMetadataInitializer = (Func<JsonSerializerContext, JsonPropertyInfo[]>) (_ => PreferencesJsonContext.LauncherPreferencesPropInit(options)),
-          ConstructorAttributeProviderFactory = (Func<ICustomAttributeProvider>) (() => (ICustomAttributeProvider) typeof (LauncherPreferences).GetConstructor(BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public, (Binder) null, Array.Empty<Type>(), (ParameterModifier[]) null)),
+          ObjectCreator = () => new LauncherPreferences(),
+          PropertyMetadataInitializer = _ => PreferencesJsonContext.LauncherPreferencesPropInit(options),
+          ConstructorAttributeProviderFactory = () => typeof (LauncherPreferences).GetConstructor(BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public, null, Array.Empty<Type>(), null),
           SerializeHandler = new Action<Utf8JsonWriter, LauncherPreferences>(this.LauncherPreferencesSerializeHandler)
         });
         jsonTypeInfo.NumberHandling = new JsonNumberHandling?();
       }
-      jsonTypeInfo.OriginatingResolver = (IJsonTypeInfoResolver) this;
+      jsonTypeInfo.OriginatingResolver = this;
       return jsonTypeInfo;
     }
 
     private static JsonPropertyInfo[] LauncherPreferencesPropInit(JsonSerializerOptions options)
     {
       JsonPropertyInfo[] jsonPropertyInfoArray = new JsonPropertyInfo[7];
-      int index1 = 0;
       JsonPropertyInfoValues<string> jsonPropertyInfoValues1 = new JsonPropertyInfoValues<string>()
       {
         IsProperty = true,
         IsPublic = true,
         IsVirtual = false,
         DeclaringType = typeof (LauncherPreferences),
-        Converter = (JsonConverter<string>) null,
-        Getter = (Func<object, string>) (obj => ((LauncherPreferences) obj).GtaFolder),
-        Setter = (Action<object, string>) ((obj, value) => ((LauncherPreferences) obj).GtaFolder = value),
+        Converter = null,
+        Getter = obj => ((LauncherPreferences) obj).GtaFolder,
+        Setter = (obj, value) => ((LauncherPreferences) obj).GtaFolder = value,
         IgnoreCondition = new JsonIgnoreCondition?(),
         HasJsonInclude = false,
         IsExtensionData = false,
         NumberHandling = new JsonNumberHandling?(),
         PropertyName = "GtaFolder",
-        JsonPropertyName = (string) null,
-        AttributeProviderFactory = new Func<ICustomAttributeProvider>(() => (ICustomAttributeProvider) typeof (LauncherPreferences).GetProperty("GtaFolder", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public, (Binder) null, typeof (string), Array.Empty<Type>(), (ParameterModifier[]) null))
+        JsonPropertyName = null,
+        AttributeProviderFactory = () => typeof (LauncherPreferences).GetProperty("GtaFolder", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public, null, typeof (string), Array.Empty<Type>(), null)
       };
-      JsonPropertyInfoValues<string> jsonPropertyInfoValues2 = jsonPropertyInfoValues1;
-      jsonPropertyInfoArray[index1] = JsonMetadataServices.CreatePropertyInfo<string>(options, jsonPropertyInfoValues2);
-      int index2 = 1;
+      jsonPropertyInfoArray[0] = JsonMetadataServices.CreatePropertyInfo<string>(options, jsonPropertyInfoValues1);
+      JsonPropertyInfoValues<string> jsonPropertyInfoValues2 = new JsonPropertyInfoValues<string>()
+      {
+        IsProperty = true,
+        IsPublic = true,
+        IsVirtual = false,
+        DeclaringType = typeof (LauncherPreferences),
+        Converter = null,
+        Getter = obj => ((LauncherPreferences) obj).OpenMpPath,
+        Setter = (obj, value) => ((LauncherPreferences) obj).OpenMpPath = value,
+        IgnoreCondition = new JsonIgnoreCondition?(),
+        HasJsonInclude = false,
+        IsExtensionData = false,
+        NumberHandling = new JsonNumberHandling?(),
+        PropertyName = "OpenMpPath",
+        JsonPropertyName = null,
+        AttributeProviderFactory = () => typeof (LauncherPreferences).GetProperty("OpenMpPath", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public, null, typeof (string), Array.Empty<Type>(), null)
+      };
+      jsonPropertyInfoArray[1] = JsonMetadataServices.CreatePropertyInfo<string>(options, jsonPropertyInfoValues2);
       JsonPropertyInfoValues<string> jsonPropertyInfoValues3 = new JsonPropertyInfoValues<string>()
       {
         IsProperty = true,
         IsPublic = true,
         IsVirtual = false,
         DeclaringType = typeof (LauncherPreferences),
-        Converter = (JsonConverter<string>) null,
-        Getter = (Func<object, string>) (obj => ((LauncherPreferences) obj).OpenMpPath),
-        Setter = (Action<object, string>) ((obj, value) => ((LauncherPreferences) obj).OpenMpPath = value),
-        IgnoreCondition = new JsonIgnoreCondition?(),
-        HasJsonInclude = false,
-        IsExtensionData = false,
-        NumberHandling = new JsonNumberHandling?(),
-        PropertyName = "OpenMpPath",
-        JsonPropertyName = (string) null,
-        AttributeProviderFactory = new Func<ICustomAttributeProvider>(() => (ICustomAttributeProvider) typeof (LauncherPreferences).GetProperty("OpenMpPath", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public, (Binder) null, typeof (string), Array.Empty<Type>(), (ParameterModifier[]) null))
-      };
-      JsonPropertyInfoValues<string> jsonPropertyInfoValues4 = jsonPropertyInfoValues3;
-      jsonPropertyInfoArray[index2] = JsonMetadataServices.CreatePropertyInfo<string>(options, jsonPropertyInfoValues4);
-      int index3 = 2;
-      JsonPropertyInfoValues<string> jsonPropertyInfoValues5 = new JsonPropertyInfoValues<string>()
-      {
-        IsProperty = true,
-        IsPublic = true,
-        IsVirtual = false,
-        DeclaringType = typeof (LauncherPreferences),
-        Converter = (JsonConverter<string>) null,
-        Getter = (Func<object, string>) (obj => ((LauncherPreferences) obj).Nickname),
-        Setter = (Action<object, string>) ((obj, value) => ((LauncherPreferences) obj).Nickname = value),
+        Converter = null,
+        Getter = obj => ((LauncherPreferences) obj).Nickname,
+        Setter = (obj, value) => ((LauncherPreferences) obj).Nickname = value,
         IgnoreCondition = new JsonIgnoreCondition?(),
         HasJsonInclude = false,
         IsExtensionData = false,
         NumberHandling = new JsonNumberHandling?(),
         PropertyName = "Nickname",
-        JsonPropertyName = (string) null,
-        AttributeProviderFactory = new Func<ICustomAttributeProvider>(() => (ICustomAttributeProvider) typeof (LauncherPreferences).GetProperty("Nickname", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public, (Binder) null, typeof (string), Array.Empty<Type>(), (ParameterModifier[]) null))
+        JsonPropertyName = null,
+        AttributeProviderFactory = () => typeof (LauncherPreferences).GetProperty("Nickname", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public, null, typeof (string), Array.Empty<Type>(), null)
       };
-      JsonPropertyInfoValues<string> jsonPropertyInfoValues6 = jsonPropertyInfoValues5;
-      jsonPropertyInfoArray[index3] = JsonMetadataServices.CreatePropertyInfo<string>(options, jsonPropertyInfoValues6);
-      int index4 = 3;
-      JsonPropertyInfoValues<string> jsonPropertyInfoValues7 = new JsonPropertyInfoValues<string>()
+      jsonPropertyInfoArray[2] = JsonMetadataServices.CreatePropertyInfo<string>(options, jsonPropertyInfoValues3);
+      JsonPropertyInfoValues<string> jsonPropertyInfoValues4 = new JsonPropertyInfoValues<string>()
       {
         IsProperty = true,
         IsPublic = true,
         IsVirtual = false,
         DeclaringType = typeof (LauncherPreferences),
-        Converter = (JsonConverter<string>) null,
-        Getter = (Func<object, string>) (obj => ((LauncherPreferences) obj).RememberedForumName),
-        Setter = (Action<object, string>) ((obj, value) => ((LauncherPreferences) obj).RememberedForumName = value),
+        Converter = null,
+        Getter = obj => ((LauncherPreferences) obj).RememberedForumName,
+        Setter = (obj, value) => ((LauncherPreferences) obj).RememberedForumName = value,
         IgnoreCondition = new JsonIgnoreCondition?(),
         HasJsonInclude = false,
         IsExtensionData = false,
         NumberHandling = new JsonNumberHandling?(),
         PropertyName = "RememberedForumName",
-        JsonPropertyName = (string) null,
-        AttributeProviderFactory = new Func<ICustomAttributeProvider>(() => (ICustomAttributeProvider) typeof (LauncherPreferences).GetProperty("RememberedForumName", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public, (Binder) null, typeof (string), Array.Empty<Type>(), (ParameterModifier[]) null))
+        JsonPropertyName = null,
+        AttributeProviderFactory = () => typeof (LauncherPreferences).GetProperty("RememberedForumName", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public, null, typeof (string), Array.Empty<Type>(), null)
       };
-      JsonPropertyInfoValues<string> jsonPropertyInfoValues8 = jsonPropertyInfoValues7;
-      jsonPropertyInfoArray[index4] = JsonMetadataServices.CreatePropertyInfo<string>(options, jsonPropertyInfoValues8);
-      int index5 = 4;
-      JsonPropertyInfoValues<bool> jsonPropertyInfoValues9 = new JsonPropertyInfoValues<bool>()
+      jsonPropertyInfoArray[3] = JsonMetadataServices.CreatePropertyInfo<string>(options, jsonPropertyInfoValues4);
+      JsonPropertyInfoValues<bool> jsonPropertyInfoValues5 = new JsonPropertyInfoValues<bool>()
       {
         IsProperty = true,
         IsPublic = true,
         IsVirtual = false,
         DeclaringType = typeof (LauncherPreferences),
-        Converter = (JsonConverter<bool>) null,
-        Getter = (Func<object, bool>) (obj => ((LauncherPreferences) obj).LightAppearance),
-        Setter = (Action<object, bool>) ((obj, value) => ((LauncherPreferences) obj).LightAppearance = value),
+        Converter = null,
+        Getter = obj => ((LauncherPreferences) obj).LightAppearance,
+        Setter = (obj, value) => ((LauncherPreferences) obj).LightAppearance = value,
         IgnoreCondition = new JsonIgnoreCondition?(),
         HasJsonInclude = false,
         IsExtensionData = false,
         NumberHandling = new JsonNumberHandling?(),
         PropertyName = "LightAppearance",
-        JsonPropertyName = (string) null,
-        AttributeProviderFactory = new Func<ICustomAttributeProvider>(() => (ICustomAttributeProvider) typeof (LauncherPreferences).GetProperty("LightAppearance", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public, (Binder) null, typeof (bool), Array.Empty<Type>(), (ParameterModifier[]) null))
+        JsonPropertyName = null,
+        AttributeProviderFactory = () => typeof (LauncherPreferences).GetProperty("LightAppearance", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public, null, typeof (bool), Array.Empty<Type>(), null)
       };
-      JsonPropertyInfoValues<bool> jsonPropertyInfoValues10 = jsonPropertyInfoValues9;
-      jsonPropertyInfoArray[index5] = JsonMetadataServices.CreatePropertyInfo<bool>(options, jsonPropertyInfoValues10);
-      int index6 = 5;
-      JsonPropertyInfoValues<HashSet<string>> jsonPropertyInfoValues11 = new JsonPropertyInfoValues<HashSet<string>>()
+      jsonPropertyInfoArray[4] = JsonMetadataServices.CreatePropertyInfo<bool>(options, jsonPropertyInfoValues5);
+      JsonPropertyInfoValues<HashSet<string>> jsonPropertyInfoValues6 = new JsonPropertyInfoValues<HashSet<string>>()
       {
         IsProperty = true,
         IsPublic = true,
         IsVirtual = false,
         DeclaringType = typeof (LauncherPreferences),
-        Converter = (JsonConverter<HashSet<string>>) null,
-        Getter = (Func<object, HashSet<string>>) (obj => ((LauncherPreferences) obj).LiveOptionalMods),
-        Setter = (Action<object, HashSet<string>>) ((obj, value) => ((LauncherPreferences) obj).LiveOptionalMods = value),
+        Converter = null,
+        Getter = obj => ((LauncherPreferences) obj).LiveOptionalMods,
+        Setter = (obj, value) => ((LauncherPreferences) obj).LiveOptionalMods = value,
         IgnoreCondition = new JsonIgnoreCondition?(),
         HasJsonInclude = false,
         IsExtensionData = false,
         NumberHandling = new JsonNumberHandling?(),
         PropertyName = "LiveOptionalMods",
-        JsonPropertyName = (string) null,
-        AttributeProviderFactory = new Func<ICustomAttributeProvider>(() => (ICustomAttributeProvider) typeof (LauncherPreferences).GetProperty("LiveOptionalMods", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public, (Binder) null, typeof (HashSet<string>), Array.Empty<Type>(), (ParameterModifier[]) null))
+        JsonPropertyName = null,
+        AttributeProviderFactory = () => typeof (LauncherPreferences).GetProperty("LiveOptionalMods", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public, null, typeof (HashSet<string>), Array.Empty<Type>(), null)
       };
-      JsonPropertyInfoValues<HashSet<string>> jsonPropertyInfoValues12 = jsonPropertyInfoValues11;
-      jsonPropertyInfoArray[index6] = JsonMetadataServices.CreatePropertyInfo<HashSet<string>>(options, jsonPropertyInfoValues12);
+      jsonPropertyInfoArray[5] = JsonMetadataServices.CreatePropertyInfo<HashSet<string>>(options, jsonPropertyInfoValues6);
       jsonPropertyInfoArray[5].IsGetNullable = false;
       jsonPropertyInfoArray[5].IsSetNullable = false;
-      int index7 = 6;
-      JsonPropertyInfoValues<HashSet<string>> jsonPropertyInfoValues13 = new JsonPropertyInfoValues<HashSet<string>>()
+      JsonPropertyInfoValues<HashSet<string>> jsonPropertyInfoValues7 = new JsonPropertyInfoValues<HashSet<string>>()
       {
         IsProperty = true,
         IsPublic = true,
         IsVirtual = false,
         DeclaringType = typeof (LauncherPreferences),
-        Converter = (JsonConverter<HashSet<string>>) null,
-        Getter = (Func<object, HashSet<string>>) (obj => ((LauncherPreferences) obj).TestOptionalMods),
-        Setter = (Action<object, HashSet<string>>) ((obj, value) => ((LauncherPreferences) obj).TestOptionalMods = value),
+        Converter = null,
+        Getter = obj => ((LauncherPreferences) obj).TestOptionalMods,
+        Setter = (obj, value) => ((LauncherPreferences) obj).TestOptionalMods = value,
         IgnoreCondition = new JsonIgnoreCondition?(),
         HasJsonInclude = false,
         IsExtensionData = false,
         NumberHandling = new JsonNumberHandling?(),
         PropertyName = "TestOptionalMods",
-        JsonPropertyName = (string) null,
-        AttributeProviderFactory = new Func<ICustomAttributeProvider>(() => (ICustomAttributeProvider) typeof (LauncherPreferences).GetProperty("TestOptionalMods", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public, (Binder) null, typeof (HashSet<string>), Array.Empty<Type>(), (ParameterModifier[]) null))
+        JsonPropertyName = null,
+        AttributeProviderFactory = () => typeof (LauncherPreferences).GetProperty("TestOptionalMods", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public, null, typeof (HashSet<string>), Array.Empty<Type>(), null)
       };
-      JsonPropertyInfoValues<HashSet<string>> jsonPropertyInfoValues14 = jsonPropertyInfoValues13;
-      jsonPropertyInfoArray[index7] = JsonMetadataServices.CreatePropertyInfo<HashSet<string>>(options, jsonPropertyInfoValues14);
+      jsonPropertyInfoArray[6] = JsonMetadataServices.CreatePropertyInfo<HashSet<string>>(options, jsonPropertyInfoValues7);
       jsonPropertyInfoArray[6].IsGetNullable = false;
       jsonPropertyInfoArray[6].IsSetNullable = false;
       return jsonPropertyInfoArray;
@@ -311,110 +296,101 @@ namespace Fenvator.Launcher
       {
         jsonTypeInfo = JsonMetadataServices.CreateObjectInfo<LauncherSavedSession>(options, new JsonObjectInfoValues<LauncherSavedSession>()
         {
-          ObjectWithParameterizedConstructorCreator = (Func<object[], LauncherSavedSession>) (args => new LauncherSavedSession((string) args[0], (long) args[1], (string) args[2], (bool) args[3])),
-          PropertyMetadataInitializer = (Func<JsonSerializerContext, JsonPropertyInfo[]>) (_ => PreferencesJsonContext.LauncherSavedSessionPropInit(options)),
+          ObjectWithParameterizedConstructorCreator = args => new LauncherSavedSession((string) args[0], (long) args[1], (string) args[2], (bool) args[3]),
+          PropertyMetadataInitializer = _ => PreferencesJsonContext.LauncherSavedSessionPropInit(options),
           ConstructorParameterMetadataInitializer = new Func<JsonParameterInfoValues[]>(PreferencesJsonContext.LauncherSavedSessionCtorParamInit),
-          ConstructorAttributeProviderFactory = (Func<ICustomAttributeProvider>) (() => (ICustomAttributeProvider) typeof (LauncherSavedSession).GetConstructor(BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public, (Binder) null, new Type[4]
+          ConstructorAttributeProviderFactory = () => typeof (LauncherSavedSession).GetConstructor(BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public, null, new Type[4]
           {
             typeof (string),
             typeof (long),
             typeof (string),
             typeof (bool)
-          }, (ParameterModifier[]) null)),
+          }, null),
           SerializeHandler = new Action<Utf8JsonWriter, LauncherSavedSession>(this.LauncherSavedSessionSerializeHandler)
         });
         jsonTypeInfo.NumberHandling = new JsonNumberHandling?();
       }
-      jsonTypeInfo.OriginatingResolver = (IJsonTypeInfoResolver) this;
+      jsonTypeInfo.OriginatingResolver = this;
       return jsonTypeInfo;
     }
 
     private static JsonPropertyInfo[] LauncherSavedSessionPropInit(JsonSerializerOptions options)
     {
       JsonPropertyInfo[] jsonPropertyInfoArray = new JsonPropertyInfo[4];
-      int index1 = 0;
       JsonPropertyInfoValues<string> jsonPropertyInfoValues1 = new JsonPropertyInfoValues<string>()
       {
         IsProperty = true,
         IsPublic = true,
         IsVirtual = false,
         DeclaringType = typeof (LauncherSavedSession),
-        Converter = (JsonConverter<string>) null,
-        Getter = (Func<object, string>) (obj => ((LauncherSavedSession) obj).Token),
-        Setter = (Action<object, string>) ((obj, value) => throw new InvalidOperationException("Setting init-only properties is not supported in source generation mode.")),
+        Converter = null,
+        Getter = obj => ((LauncherSavedSession) obj).Token,
+        Setter = (obj, value) => throw new InvalidOperationException("Setting init-only properties is not supported in source generation mode."),
         IgnoreCondition = new JsonIgnoreCondition?(),
         HasJsonInclude = false,
         IsExtensionData = false,
         NumberHandling = new JsonNumberHandling?(),
         PropertyName = "Token",
-        JsonPropertyName = (string) null,
-        AttributeProviderFactory = new Func<ICustomAttributeProvider>(() => (ICustomAttributeProvider) typeof (LauncherSavedSession).GetProperty("Token", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public, (Binder) null, typeof (string), Array.Empty<Type>(), (ParameterModifier[]) null))
+        JsonPropertyName = null,
+        AttributeProviderFactory = () => typeof (LauncherSavedSession).GetProperty("Token", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public, null, typeof (string), Array.Empty<Type>(), null)
       };
-      JsonPropertyInfoValues<string> jsonPropertyInfoValues2 = jsonPropertyInfoValues1;
-      JsonPropertyInfo propertyInfo1 = JsonMetadataServices.CreatePropertyInfo<string>(options, jsonPropertyInfoValues2);
-      propertyInfo1.IsGetNullable = false;
-      propertyInfo1.IsSetNullable = false;
-      jsonPropertyInfoArray[index1] = propertyInfo1;
-      int index2 = 1;
-      JsonPropertyInfoValues<long> jsonPropertyInfoValues3 = new JsonPropertyInfoValues<long>()
+      jsonPropertyInfoArray[0] = JsonMetadataServices.CreatePropertyInfo<string>(options, jsonPropertyInfoValues1);
+      jsonPropertyInfoArray[0].IsGetNullable = false;
+      jsonPropertyInfoArray[0].IsSetNullable = false;
+      JsonPropertyInfoValues<long> jsonPropertyInfoValues2 = new JsonPropertyInfoValues<long>()
       {
         IsProperty = true,
         IsPublic = true,
         IsVirtual = false,
         DeclaringType = typeof (LauncherSavedSession),
-        Converter = (JsonConverter<long>) null,
-        Getter = (Func<object, long>) (obj => ((LauncherSavedSession) obj).Expires),
-        Setter = (Action<object, long>) ((obj, value) => throw new InvalidOperationException("Setting init-only properties is not supported in source generation mode.")),
+        Converter = null,
+        Getter = obj => ((LauncherSavedSession) obj).Expires,
+        Setter = (obj, value) => throw new InvalidOperationException("Setting init-only properties is not supported in source generation mode."),
         IgnoreCondition = new JsonIgnoreCondition?(),
         HasJsonInclude = false,
         IsExtensionData = false,
         NumberHandling = new JsonNumberHandling?(),
         PropertyName = "Expires",
-        JsonPropertyName = (string) null,
-        AttributeProviderFactory = new Func<ICustomAttributeProvider>(() => (ICustomAttributeProvider) typeof (LauncherSavedSession).GetProperty("Expires", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public, (Binder) null, typeof (long), Array.Empty<Type>(), (ParameterModifier[]) null))
+        JsonPropertyName = null,
+        AttributeProviderFactory = () => typeof (LauncherSavedSession).GetProperty("Expires", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public, null, typeof (long), Array.Empty<Type>(), null)
       };
-      JsonPropertyInfoValues<long> jsonPropertyInfoValues4 = jsonPropertyInfoValues3;
-      jsonPropertyInfoArray[index2] = JsonMetadataServices.CreatePropertyInfo<long>(options, jsonPropertyInfoValues4);
-      int index3 = 2;
-      JsonPropertyInfoValues<string> jsonPropertyInfoValues5 = new JsonPropertyInfoValues<string>()
+      jsonPropertyInfoArray[1] = JsonMetadataServices.CreatePropertyInfo<long>(options, jsonPropertyInfoValues2);
+      JsonPropertyInfoValues<string> jsonPropertyInfoValues3 = new JsonPropertyInfoValues<string>()
       {
         IsProperty = true,
         IsPublic = true,
         IsVirtual = false,
         DeclaringType = typeof (LauncherSavedSession),
-        Converter = (JsonConverter<string>) null,
-        Getter = (Func<object, string>) (obj => ((LauncherSavedSession) obj).RefreshToken),
-        Setter = (Action<object, string>) ((obj, value) => throw new InvalidOperationException("Setting init-only properties is not supported in source generation mode.")),
+        Converter = null,
+        Getter = obj => ((LauncherSavedSession) obj).RefreshToken,
+        Setter = (obj, value) => throw new InvalidOperationException("Setting init-only properties is not supported in source generation mode."),
         IgnoreCondition = new JsonIgnoreCondition?(),
         HasJsonInclude = false,
         IsExtensionData = false,
         NumberHandling = new JsonNumberHandling?(),
         PropertyName = "RefreshToken",
-        JsonPropertyName = (string) null,
-        AttributeProviderFactory = new Func<ICustomAttributeProvider>(() => (ICustomAttributeProvider) typeof (LauncherSavedSession).GetProperty("RefreshToken", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public, (Binder) null, typeof (string), Array.Empty<Type>(), (ParameterModifier[]) null))
+        JsonPropertyName = null,
+        AttributeProviderFactory = () => typeof (LauncherSavedSession).GetProperty("RefreshToken", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public, null, typeof (string), Array.Empty<Type>(), null)
       };
-      JsonPropertyInfoValues<string> jsonPropertyInfoValues6 = jsonPropertyInfoValues5;
-      jsonPropertyInfoArray[index3] = JsonMetadataServices.CreatePropertyInfo<string>(options, jsonPropertyInfoValues6);
-      int index4 = 3;
-      JsonPropertyInfoValues<bool> jsonPropertyInfoValues7 = new JsonPropertyInfoValues<bool>()
+      jsonPropertyInfoArray[2] = JsonMetadataServices.CreatePropertyInfo<string>(options, jsonPropertyInfoValues3);
+      JsonPropertyInfoValues<bool> jsonPropertyInfoValues4 = new JsonPropertyInfoValues<bool>()
       {
         IsProperty = true,
         IsPublic = true,
         IsVirtual = false,
         DeclaringType = typeof (LauncherSavedSession),
-        Converter = (JsonConverter<bool>) null,
-        Getter = (Func<object, bool>) (obj => ((LauncherSavedSession) obj).RevocationPending),
-        Setter = (Action<object, bool>) ((obj, value) => throw new InvalidOperationException("Setting init-only properties is not supported in source generation mode.")),
+        Converter = null,
+        Getter = obj => ((LauncherSavedSession) obj).RevocationPending,
+        Setter = (obj, value) => throw new InvalidOperationException("Setting init-only properties is not supported in source generation mode."),
         IgnoreCondition = new JsonIgnoreCondition?(),
         HasJsonInclude = false,
         IsExtensionData = false,
         NumberHandling = new JsonNumberHandling?(),
         PropertyName = "RevocationPending",
-        JsonPropertyName = (string) null,
-        AttributeProviderFactory = new Func<ICustomAttributeProvider>(() => (ICustomAttributeProvider) typeof (LauncherSavedSession).GetProperty("RevocationPending", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public, (Binder) null, typeof (bool), Array.Empty<Type>(), (ParameterModifier[]) null))
+        JsonPropertyName = null,
+        AttributeProviderFactory = () => typeof (LauncherSavedSession).GetProperty("RevocationPending", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public, null, typeof (bool), Array.Empty<Type>(), null)
       };
-      JsonPropertyInfoValues<bool> jsonPropertyInfoValues8 = jsonPropertyInfoValues7;
-      jsonPropertyInfoArray[index4] = JsonMetadataServices.CreatePropertyInfo<bool>(options, jsonPropertyInfoValues8);
+      jsonPropertyInfoArray[3] = JsonMetadataServices.CreatePropertyInfo<bool>(options, jsonPropertyInfoValues4);
       return jsonPropertyInfoArray;
     }
 
@@ -447,7 +423,7 @@ namespace Fenvator.Launcher
           ParameterType = typeof (string),
           Position = 0,
           HasDefaultValue = false,
-          DefaultValue = (object) null,
+          DefaultValue = null,
           IsNullable = false
         },
         new JsonParameterInfoValues()
@@ -456,7 +432,7 @@ namespace Fenvator.Launcher
           ParameterType = typeof (long),
           Position = 1,
           HasDefaultValue = false,
-          DefaultValue = (object) null,
+          DefaultValue = null,
           IsNullable = false
         },
         new JsonParameterInfoValues()
@@ -465,7 +441,7 @@ namespace Fenvator.Launcher
           ParameterType = typeof (string),
           Position = 2,
           HasDefaultValue = true,
-          DefaultValue = (object) null,
+          DefaultValue = null,
           IsNullable = true
         },
         new JsonParameterInfoValues()
@@ -474,7 +450,7 @@ namespace Fenvator.Launcher
           ParameterType = typeof (bool),
           Position = 3,
           HasDefaultValue = true,
-          DefaultValue = (object) false,
+          DefaultValue = false,
           IsNullable = false
         }
       };
@@ -492,7 +468,7 @@ namespace Fenvator.Launcher
       {
         jsonTypeInfo = JsonMetadataServices.CreateValueInfo<long>(options, JsonMetadataServices.Int64Converter);
       }
-      jsonTypeInfo.OriginatingResolver = (IJsonTypeInfoResolver) this;
+      jsonTypeInfo.OriginatingResolver = this;
       return jsonTypeInfo;
     }
 
@@ -508,7 +484,7 @@ namespace Fenvator.Launcher
       {
         jsonTypeInfo = JsonMetadataServices.CreateValueInfo<string>(options, JsonMetadataServices.StringConverter);
       }
-      jsonTypeInfo.OriginatingResolver = (IJsonTypeInfoResolver) this;
+      jsonTypeInfo.OriginatingResolver = this;
       return jsonTypeInfo;
     }
 
@@ -522,7 +498,7 @@ namespace Fenvator.Launcher
         jsonTypeInfo = JsonMetadataServices.CreateValueInfo<TJsonMetadataType>(options, runtimeConverterForType);
         return true;
       }
-      jsonTypeInfo = (JsonTypeInfo<TJsonMetadataType>) null;
+      jsonTypeInfo = null;
       return false;
     }
 
@@ -536,7 +512,7 @@ namespace Fenvator.Launcher
         if (converter != null && converter.CanConvert(type))
           return PreferencesJsonContext.ExpandConverter(type, converter, options, false);
       }
-      return (JsonConverter) null;
+      return null;
     }
 
     private static JsonConverter ExpandConverter(
@@ -568,38 +544,38 @@ namespace Fenvator.Launcher
       JsonSerializerOptions options)
     {
       if (type == typeof (bool))
-        return (JsonTypeInfo) this.Create_Boolean(options);
+        return this.Create_Boolean(options);
       if (type == typeof (HashSet<string>))
-        return (JsonTypeInfo) this.Create_HashSetString(options);
+        return this.Create_HashSetString(options);
       if (type == typeof (LauncherPreferences))
-        return (JsonTypeInfo) this.Create_LauncherPreferences(options);
+        return this.Create_LauncherPreferences(options);
       if (type == typeof (LauncherSavedSession))
-        return (JsonTypeInfo) this.Create_LauncherSavedSession(options);
+        return this.Create_LauncherSavedSession(options);
       if (type == typeof (long))
-        return (JsonTypeInfo) this.Create_Int64(options);
-      return type == typeof (string) ? (JsonTypeInfo) this.Create_String(options) : (JsonTypeInfo) null;
+        return this.Create_Int64(options);
+      return type == typeof (string) ? this.Create_String(options) : null;
     }
 
-    private static JsonEncodedText PropName_GtaFolder { get; } = JsonEncodedText.Encode("GtaFolder", (JavaScriptEncoder) null);
+    private static JsonEncodedText PropName_GtaFolder { get; } = JsonEncodedText.Encode("GtaFolder");
 
-    private static JsonEncodedText PropName_OpenMpPath { get; } = JsonEncodedText.Encode("OpenMpPath", (JavaScriptEncoder) null);
+    private static JsonEncodedText PropName_OpenMpPath { get; } = JsonEncodedText.Encode("OpenMpPath");
 
-    private static JsonEncodedText PropName_Nickname { get; } = JsonEncodedText.Encode("Nickname", (JavaScriptEncoder) null);
+    private static JsonEncodedText PropName_Nickname { get; } = JsonEncodedText.Encode("Nickname");
 
-    private static JsonEncodedText PropName_RememberedForumName { get; } = JsonEncodedText.Encode("RememberedForumName", (JavaScriptEncoder) null);
+    private static JsonEncodedText PropName_RememberedForumName { get; } = JsonEncodedText.Encode("RememberedForumName");
 
-    private static JsonEncodedText PropName_LightAppearance { get; } = JsonEncodedText.Encode("LightAppearance", (JavaScriptEncoder) null);
+    private static JsonEncodedText PropName_LightAppearance { get; } = JsonEncodedText.Encode("LightAppearance");
 
-    private static JsonEncodedText PropName_LiveOptionalMods { get; } = JsonEncodedText.Encode("LiveOptionalMods", (JavaScriptEncoder) null);
+    private static JsonEncodedText PropName_LiveOptionalMods { get; } = JsonEncodedText.Encode("LiveOptionalMods");
 
-    private static JsonEncodedText PropName_TestOptionalMods { get; } = JsonEncodedText.Encode("TestOptionalMods", (JavaScriptEncoder) null);
+    private static JsonEncodedText PropName_TestOptionalMods { get; } = JsonEncodedText.Encode("TestOptionalMods");
 
-    private static JsonEncodedText PropName_Token { get; } = JsonEncodedText.Encode("Token", (JavaScriptEncoder) null);
+    private static JsonEncodedText PropName_Token { get; } = JsonEncodedText.Encode("Token");
 
-    private static JsonEncodedText PropName_Expires { get; } = JsonEncodedText.Encode("Expires", (JavaScriptEncoder) null);
+    private static JsonEncodedText PropName_Expires { get; } = JsonEncodedText.Encode("Expires");
 
-    private static JsonEncodedText PropName_RefreshToken { get; } = JsonEncodedText.Encode("RefreshToken", (JavaScriptEncoder) null);
+    private static JsonEncodedText PropName_RefreshToken { get; } = JsonEncodedText.Encode("RefreshToken");
 
-    private static JsonEncodedText PropName_RevocationPending { get; } = JsonEncodedText.Encode("RevocationPending", (JavaScriptEncoder) null);
+    private static JsonEncodedText PropName_RevocationPending { get; } = JsonEncodedText.Encode("RevocationPending");
   }
 }
