@@ -65,9 +65,9 @@ internal sealed record LauncherRelease(
         // Empty input, or input over 65,536 bytes, is rejected before any parsing.
         if (manifest.Length is > ManifestLimit or 0)
             throw new InvalidDataException("Invalid release metadata length.");
-        var envelope = (JsonSerializer.Deserialize(manifest,
+        var envelope = JsonSerializer.Deserialize(manifest,
                 LauncherReleaseJson.Default.ReleaseEnvelope)
-            ?? throw new InvalidDataException("Missing release signature."));
+            ?? throw new InvalidDataException("Missing release signature.");
         if (string.IsNullOrEmpty(envelope.Payload) || string.IsNullOrEmpty(envelope.Signature))
             throw new InvalidDataException("Missing signed release data.");
         // Bad Base64 throws FormatException, not InvalidDataException, so it escapes VerifyStartup
@@ -81,9 +81,9 @@ internal sealed record LauncherRelease(
         if (!key.VerifyData(payload, signature, HashAlgorithmName.SHA256,
                 DSASignatureFormat.Rfc3279DerSequence))
             throw new InvalidDataException("Release metadata signature did not match.");
-        var value = (JsonSerializer.Deserialize(payload,
+        var value = JsonSerializer.Deserialize(payload,
                 LauncherReleaseJson.Default.LauncherRelease)
-            ?? throw new InvalidDataException("Invalid signed release data."));
+            ?? throw new InvalidDataException("Invalid signed release data.");
         var seconds = now.ToUnixTimeSeconds();
         var oldest = 1_546_300_800;
         // Publish time may run up to 300 seconds ahead of now, and the validity window is capped
