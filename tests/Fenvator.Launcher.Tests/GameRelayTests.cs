@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Net.WebSockets;
+using Fenvator.Shared.Protocol;
 
 namespace Fenvator.Launcher.Tests;
 
@@ -28,7 +29,7 @@ public sealed class GameRelayTests(StandInFixture fixture)
         var (session, ticket) = await RequestJoinAsync();
         var relay = await session.ConnectToGameAsync(ServerProfile.Live, ticket, Path.GetTempPath(), default);
         using var game = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
-        var datagram = new byte[4096];
+        var datagram = new byte[PlayProtocol.MaximumDatagram];
         Random.Shared.NextBytes(datagram);
 
         await game.SendAsync(datagram, Relay);
